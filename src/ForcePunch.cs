@@ -31,7 +31,7 @@ namespace Shadow.RayRisk
             duration = BaseDuration * (IsFinisher ? 1.3f : 1f) / Mathf.Max(0.1f, attackSpeedStat);
             var ray = GetAimRay();
             StartAimMode(ray, 2f, false);
-            PlayPose(IsFinisher ? ForcePose.PunchHeavy : step == 0 ? ForcePose.PunchLeft : ForcePose.PunchRight, ray.direction, duration);
+            PlayPose(IsFinisher ? ForcePose.PunchBoth : step == 0 ? ForcePose.PunchLeft : ForcePose.PunchRight, ray.direction, duration);
         }
 
         public override void FixedUpdate()

@@ -44,6 +44,7 @@ namespace Shadow.RayRisk
         internal static ConfigEntry<float> DashHoldSpeed;
         internal static ConfigEntry<float> StunnedDamageBonus;
         internal static ConfigEntry<int> MaxTargets;
+        internal static BuffDef Ascendant;
 
         void Awake()
         {
@@ -79,6 +80,7 @@ namespace Shadow.RayRisk
             DashHoldSpeed = Config.Bind("Force", "DashHoldSpeed", 32f, "Force Dash speed after the first burst, while the key is held (the burst is 46).");
             StunnedDamageBonus = Config.Bind("Force", "StunnedDamageBonus", 0.5f, "Extra damage taken by an enemy stunned by Rey's Force or lightning abilities (0.5 = +50%).");
 
+            Ascendant = Content.CreateAndAddBuff("RayRiskAscendant", ReyHenryAssets.LoadIcon("RayRiskForceStorm") ?? ReyHenryAssets.LoadIcon("portrait"), new Color(1f, 0.8f, 0.27f), false, false);
             new ContentPacks().Initialize();
             // This static event outlives the plugin, so OnDestroy unsubscribes the same handler.
             RoR2.UI.HUD.onHudTargetChangedGlobal += ForceGrowth.OnHudTargetChanged;

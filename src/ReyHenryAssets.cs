@@ -257,6 +257,9 @@ namespace Shadow.RayRisk
         }
     }
 
+    // Pose slots, numbered as Unity's HumanBodyBones because ReyPoses reads the arrays by those numbers.
+    internal enum ReyPose { Pelvis = 0, ThighLeft = 1, ThighRight = 2, ShinLeft = 3, ShinRight = 4, FootLeft = 5, FootRight = 6, Spine = 8, Head = 10, ArmLeft = 13, ArmRight = 14, ForearmLeft = 15, ForearmRight = 16, HandLeft = 17, HandRight = 18, Count = 19 }
+
     public sealed class ReyHenryModel : MonoBehaviour
     {
         [SerializeField] private Transform[] fitBones;

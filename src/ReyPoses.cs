@@ -2,6 +2,8 @@ using UnityEngine;
 
 namespace Shadow.RayRisk
 {
+    internal enum ForcePose { Pull, Push, PunchLeft, PunchRight, PunchBoth, Dash, Choke, Storm, Meditate, Lightning, Strike }
+
     // Rey's casting telegraphs. Each pose redirects humanoid bones in world space, composed around a yaw
     // taken from the body's facing plus the pitch of the aim direction.
     //
