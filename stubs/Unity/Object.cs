@@ -159,3 +159,12 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 }
+
+namespace UnityEngine
+{
+    // No camera rig here: Camera.main is null, as on a dedicated server.
+    public sealed class Camera : Behaviour
+    {
+        public static Camera main => null;
+    }
+}

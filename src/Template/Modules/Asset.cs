@@ -19,7 +19,7 @@ namespace Shadow.RayRisk.Template.Modules
         {
             if (bundles.TryGetValue(bundleName, out AssetBundle cached)) return cached;
             string file = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), bundleName);
-            AssetBundle bundle = File.Exists(file) ? AssetBundle.LoadFromFile(file) : null;
+            AssetBundle bundle = AssetBundle.LoadFromFile(file);
             if (!bundle)
             {
                 Log.Warning("Could not load the asset bundle " + file);
@@ -64,6 +64,8 @@ namespace Shadow.RayRisk.Template.Modules
             component.parentToReferencedTransform = parentToTransform;
             component.positionAtReferencedTransform = true;
             component.soundName = soundName;
+            // A spawned effect removes itself after a while unless the prefab already does.
+            if (!effect.GetComponent<DestroyOnTimer>()) effect.AddComponent<DestroyOnTimer>().duration = 12f;
             Content.CreateAndAddEffectDef(effect);
             return effect;
         }

@@ -1,5 +1,6 @@
 using System;
 using RoR2;
+using RoR2.Audio;
 using RoR2.Skills;
 using UnityEngine;
 

@@ -1,0 +1,61 @@
+// Stand-in for small Unity engine components (engine not available here): Light, Animator (a
+// tiny parameter and state store, no animation is played) and Joint (its anchor settings).
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Disc = 4 }
+    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float range { get; set; } = 10f;
+        public float intensity { get; set; } = 1f;
+        public LightShadows shadows { get; set; }
+    }
+
+    public class Animator : Behaviour
+    {
+        readonly Dictionary<string, float> floats = new Dictionary<string, float>();
+        readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
+        readonly List<string> layers = new List<string> { "Base Layer" };
+        // The state last asked for on each layer, for anyone who wants to look.
+        internal readonly Dictionary<int, string> states = new Dictionary<int, string>();
+
+        public float speed { get; set; } = 1f;
+
+        public float GetFloat(string name) => floats.TryGetValue(name, out float f) ? f : 0f;
+        public void SetFloat(string name, float value) => floats[name] = value;
+        public void SetFloat(string name, float value, float dampTime, float deltaTime) => floats[name] = value;
+        public bool GetBool(string name) => bools.TryGetValue(name, out bool b) && b;
+        public void SetBool(string name, bool value) => bools[name] = value;
+        public void SetTrigger(string name) => bools[name] = true;
+        public void ResetTrigger(string name) => bools[name] = false;
+
+        public int GetLayerIndex(string layerName)
+        {
+            int i = layers.IndexOf(layerName);
+            if (i < 0) { layers.Add(layerName); i = layers.Count - 1; }
+            return i;
+        }
+        public void SetLayerWeight(int layerIndex, float weight) { }
+
+        public void Play(string stateName) => Play(stateName, -1, 0f);
+        public void Play(string stateName, int layer) => Play(stateName, layer, 0f);
+        public void Play(string stateName, int layer, float normalizedTime) => states[layer < 0 ? 0 : layer] = stateName;
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration) => Play(stateName, -1, 0f);
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) => Play(stateName, layer, 0f);
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer, float fixedTimeOffset) => Play(stateName, layer, 0f);
+        public void Update(float deltaTime) { }
+    }
+
+    public class Joint : Component
+    {
+        public Rigidbody connectedBody { get; set; }
+        public bool autoConfigureConnectedAnchor { get; set; } = true;
+        public Vector3 anchor { get; set; }
+        public Vector3 connectedAnchor { get; set; }
+    }
+}
