@@ -64,14 +64,6 @@ namespace RoR2
         }
         public HurtBox mainHurtBox => hurtBoxGroup ? hurtBoxGroup.mainHurtBox : null;
         public Vector3 corePosition => transform.position;
-        public Vector3 footPosition
-        {
-            get
-            {
-                var motor = GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
-                return transform.position - Vector3.up * (motor ? motor.CapsuleHeight / 2f : 0f);
-            }
-        }
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
 
         void Awake()
@@ -135,7 +127,6 @@ namespace RoR2
         public void RemoveBuff(BuffDef buffDef) { if (buffDef) RemoveBuff(buffDef.buffIndex); }
         public void RemoveBuff(BuffIndex buffType) => SetBuffCount(buffType, GetBuffCount(buffType) - 1);
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
-        public bool HasBuff(BuffIndex buffType) => GetBuffCount(buffType) > 0;
         public int GetBuffCount(BuffDef buffDef) => buffDef ? GetBuffCount(buffDef.buffIndex) : 0;
         public int GetBuffCount(BuffIndex buffType) => buffType >= 0 && (int)buffType < buffs.Length ? buffs[(int)buffType] : 0;
 
@@ -181,7 +172,6 @@ namespace RoR2
         [NonSerialized] CharacterBody body;
 
         public CharacterBody GetBody() => body ? body : null;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
@@ -218,7 +208,6 @@ namespace RoR2
         public byte a;
         public static readonly TeamMask all = new TeamMask { a = 0xFF };
         public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count && (a & (1 << (int)teamIndex)) != 0;
-        public void AddTeam(TeamIndex teamIndex) { if (teamIndex >= 0) a |= (byte)(1 << (int)teamIndex); }
         public void RemoveTeam(TeamIndex teamIndex) { if (teamIndex >= 0) a &= (byte)~(1 << (int)teamIndex); }
         public static TeamMask GetEnemyTeams(TeamIndex teamIndex)
         {

@@ -20,11 +20,6 @@ namespace RoR2
         static readonly List<BuffDef> buffDefs = new List<BuffDef>();
         public static int buffCount => buffDefs.Count;
         public static BuffDef GetBuffDef(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < buffDefs.Count ? buffDefs[(int)buffIndex] : null;
-        public static BuffIndex FindBuffIndex(string buffName)
-        {
-            var def = buffDefs.Find(b => b.name == buffName);
-            return def ? def.buffIndex : BuffIndex.None;
-        }
 
         internal static void Register(IEnumerable<BuffDef> defs)
         {

@@ -2,8 +2,6 @@
 // with its TakeDamage hook, invincibility, armor, crits, death, damage reports and knockback;
 // DamageInfo and its damage types; hurt boxes; the hurt reactions (stun, freeze) and death states.
 using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using EntityStates;
 using UnityEngine;
 
@@ -153,19 +151,10 @@ namespace RoR2
     {
         public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
 
-        static readonly List<HurtBox> bullseyesList = new List<HurtBox>();
-        public static readonly ReadOnlyCollection<HurtBox> readOnlyBullseyesList = bullseyesList.AsReadOnly();
-
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
         public DamageModifier damageModifier;
         public bool isBullseye;
-
-        public TeamIndex teamIndex => healthComponent ? TeamComponent.GetObjectTeam(healthComponent.gameObject) : TeamIndex.None;
-        public Collider collider => GetComponent<Collider>();
-
-        void OnEnable() { if (isBullseye) bullseyesList.Add(this); }
-        void OnDisable() => bullseyesList.Remove(this);
     }
 
     public class HurtBoxGroup : MonoBehaviour

@@ -66,13 +66,11 @@ namespace RoR2
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = new SkinDef[0];
-        public int currentSkinIndex { get; private set; } = -1;
 
         public void ApplySkin(int skinIndex)
         {
             if (skins == null || skinIndex < 0 || skinIndex >= skins.Length || !skins[skinIndex]) return;
             var skin = skins[skinIndex];
-            currentSkinIndex = skinIndex;
             var infos = new List<CharacterModel.RendererInfo>();
             foreach (var info in skin.rendererInfos)
             {

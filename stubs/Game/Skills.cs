@@ -108,7 +108,6 @@ namespace RoR2.Skills
     public static class SkillCatalog
     {
         static readonly List<SkillDef> skillDefs = new List<SkillDef>();
-        public static SkillDef GetSkillDef(int skillIndex) => skillIndex >= 0 && skillIndex < skillDefs.Count ? skillDefs[skillIndex] : null;
 
         internal static void Register(IEnumerable<SkillDef> defs)
         {
@@ -157,7 +156,6 @@ namespace RoR2
         }
 
         public bool CanExecute() => skillDef && skillDef.CanExecute(this);
-        public bool IsReady() => skillDef && skillDef.IsReady(this);
 
         public bool ExecuteIfReady()
         {
@@ -181,7 +179,6 @@ namespace RoR2
 
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
 
         public SkillSlot FindSkillSlot(GenericSkill skillComponent)
         {
