@@ -63,11 +63,8 @@ namespace Example
 
         public CharacterBody SpawnEnemy(string name, Vector3 at, bool boss = false)
         {
-            var prefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/" + name + (name.EndsWith("Body") ? "" : "Body"));
-            if (!prefab) throw new ArgumentException("No enemy body " + name);
-            var body = Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<CharacterBody>();
-            body.teamComponent.teamIndex = TeamIndex.Monster;
-            body.isBoss = boss;
+            var body = GameBodies.SpawnEnemy(name.EndsWith("Body") ? name : name + "Body", at, boss);
+            if (!body) throw new ArgumentException("No enemy body " + name);
             Enemies.Add(body);
             return body;
         }
@@ -90,23 +87,16 @@ namespace Example
                 if (index < 0 || index >= choices.Count) throw new ArgumentException("No variant " + pair.Value + " in " + pair.Key + ": " + string.Join(", ", choices));
                 variants[Array.IndexOf(skills, slot)] = index;
             }
-            ReyMaster = Object.Instantiate(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/CommandoMaster")).GetComponent<CharacterMaster>();
-            ReyMaster.bodyPrefab = prefab;
-            ReyMaster.teamIndex = TeamIndex.Player;
-            ReyMaster.skillVariants = variants;
-            ReyMaster.skinIndex = loadout.TryGetValue("skin", out var skin) ? uint.Parse(skin) : 0u;
-            var body = ReyMaster.SpawnBody(at, Quaternion.identity);
+            ReyMaster = GameBodies.SpawnMaster(MasterCatalog.FindMasterPrefab("CommandoMaster"), prefab, at, variants, loadout.TryGetValue("skin", out var skin) ? uint.Parse(skin) : 0u);
             // The spawn state runs out before Rey takes input.
             Engine.Advance(0.6f);
-            return body;
+            return Rey;
         }
 
         // Rey's AI master from the content pack, spawning its own body.
         public CharacterBody SpawnAi(Vector3 at)
         {
-            var master = Object.Instantiate(MasterCatalog.FindMasterPrefab("RayRiskMonsterMaster")).GetComponent<CharacterMaster>();
-            master.teamIndex = TeamIndex.Monster;
-            var body = master.SpawnBody(at, Quaternion.identity);
+            var body = GameBodies.SpawnMaster(MasterCatalog.FindMasterPrefab("RayRiskMonsterMaster"), null, at).GetBody();
             Enemies.Add(body);
             return body;
         }
@@ -210,7 +200,7 @@ namespace Example
                 var parts = model.GetComponentsInChildren<Transform>(true);
                 var sword = parts.FirstOrDefault(t => t.name == "SwordModel");
                 var gun = parts.FirstOrDefault(t => t.name == "GunModel");
-                var glow = model.GetComponentsInChildren<Light>(true).FirstOrDefault();
+                var glow = model.GetComponentsInChildren<Light>(true).FirstOrDefault(l => l.name == "RayRiskSaberGlow");
                 text.AppendLine("  weapons: sword " + Shown(sword) + ", saber glow " + (glow && glow.enabled ? "on " + glow.color : "off") + ", gun " + Shown(gun));
             }
             for (int i = 0; i < Enemies.Count; i++)

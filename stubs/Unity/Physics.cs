@@ -122,9 +122,11 @@ namespace UnityEngine
                 float t = -origin.y / direction.y;
                 if (t >= 0f && t <= best) { best = t; hit = true; hitInfo = new RaycastHit { point = origin + direction * t, normal = Vector3.up, distance = t }; }
             }
-            // Colliders: marched in steps, then refined, which is enough for bodies and projectiles.
+            // Colliders: marched in steps, which is enough for bodies and projectiles. As in Unity, a
+            // collider the ray starts inside is not hit.
             foreach (var collider in Colliders(layerMask, query))
             {
+                if ((collider.Closest(origin) - origin).sqrMagnitude <= 1e-6f) continue;
                 Vector3 toCenter = collider.transform.position - origin;
                 float along = Vector3.Dot(toCenter, direction), reach = collider.Extent + 0.01f;
                 if ((toCenter - direction * along).magnitude > reach * 2f + 1f || along < -reach * 2f - 1f) continue;
