@@ -103,6 +103,14 @@ namespace Example
 
         public void Aim(Vector3 point) => Rey.inputBank.aimDirection = point - Rey.inputBank.aimOrigin;
 
+        // Enemy N fires the game's spirit punch projectile at a point, as an enemy attack.
+        public GameObject Fire(CharacterBody enemy, Vector3 point)
+        {
+            ProjectileManager.instance.FireProjectile(new FireProjectileInfo { projectilePrefab = GameAssets.Find("RoR2/DLC2/Seeker/SpiritPunchProjectile.prefab") as GameObject, owner = enemy.gameObject,
+                position = enemy.corePosition, rotation = Util.QuaternionSafeLookRotation(point - enemy.corePosition), damage = enemy.damage, force = 100f });
+            return ProjectileManager.fired[ProjectileManager.fired.Count - 1];
+        }
+
         ref InputBankTest.ButtonState Button(string slot)
         {
             var input = Rey.inputBank;
@@ -152,6 +160,7 @@ namespace Example
                 case "ai": return "AI body: " + Describe(SpawnAi(point(1)));
                 case "respawn": ReyMaster.Respawn(Rey ? Rey.transform.position : Vector3.zero, Quaternion.identity); Engine.Advance(0.6f); return "";
                 case "aim": Aim(point(1)); return "";
+                case "fire": Fire(Enemies[int.Parse(words[1])], point(2)); return "";
                 case "press": Press(words[1]); return "";
                 case "hold": Hold(words[1]); return "";
                 case "release": Release(words[1]); return "";
@@ -163,6 +172,7 @@ namespace Example
                 case "content": return Content();
                 case "stop": StopPlugin(); return "Plug-in destroyed; HUD handler subscribed: " + HudSubscribed();
                 case "show": return Show();
+                case "model": return Model(words.Length > 1 && words[1] == "display" ? Display(words.Length > 2 ? int.Parse(words[2]) : 0) : Rey.modelLocator.modelTransform);
             }
             throw new ArgumentException("Unknown command " + words[0]);
         }
@@ -196,7 +206,7 @@ namespace Example
                 foreach (var machine in rey.GetComponents<EntityStateMachine>())
                     text.AppendLine("  machine " + machine.customName + ": " + (machine.state != null ? machine.state.GetType().Name : "-"));
                 var model = rey.modelLocator.modelTransform;
-                text.AppendLine("  pose: " + Pose(model.GetComponentInChildren<ReyHenryModel>()));
+                text.AppendLine("  pose: " + Pose(model.GetComponentInChildren<ReyHenryModel>()) + "; turned from idle: " + Turned(model));
                 var parts = model.GetComponentsInChildren<Transform>(true);
                 var sword = parts.FirstOrDefault(t => t.name == "SwordModel");
                 var gun = parts.FirstOrDefault(t => t.name == "GunModel");
@@ -216,7 +226,7 @@ namespace Example
             foreach (var effect in EffectManager.spawned)
                 text.AppendLine(string.Format(CultureInfo.InvariantCulture, "Effect {0} at {1} scale {2:0.##}", effect.name, V(effect.origin), effect.scale));
             foreach (var filter in Engine.SceneObjects.SelectMany(o => o.GetComponentsInChildren<MeshFilter>()).Where(f => f.sharedMesh && f.sharedMesh.name.StartsWith("RayRisk")))
-                text.AppendLine("Mesh " + filter.sharedMesh.name + " vertices " + filter.sharedMesh.vertices.Length);
+                text.AppendLine("Mesh " + filter.sharedMesh.name + " vertices " + filter.sharedMesh.vertices.Length + Tint(filter));
             if (Util.playedSounds.Count > 0) text.AppendLine("Sounds: " + string.Join(", ", Util.playedSounds.Distinct()));
             if (Hud) text.AppendLine("HUD: " + HudText());
             return text.ToString().TrimEnd();
@@ -239,6 +249,61 @@ namespace Example
             return names.Count > 0 ? string.Join(", ", names) : "none";
         }
 
+        // The colour a trail's newest tip vertex or an afterimage's renderer is drawn in.
+        static string Tint(MeshFilter filter)
+        {
+            var colors = filter.sharedMesh.colors;
+            var block = new MaterialPropertyBlock();
+            filter.GetComponent<Renderer>().GetPropertyBlock(block);
+            return colors.Length > 0 ? " tint " + colors[colors.Length - 1] : !block.isEmpty ? " tint " + block.GetColor("_Color") : "";
+        }
+
+        // The skeleton's bones that stand turned away from the animator's idle pose, in degrees.
+        static string Turned(Transform model)
+        {
+            var animator = model.GetComponentInChildren<Animator>();
+            var turned = animator && animator.bones != null ? animator.bones.Select((b, i) => (b.name, angle: Quaternion.Angle(b.localRotation, animator.idle[i]))).Where(t => t.angle > 1f).ToList() : null;
+            return turned == null || turned.Count == 0 ? "none" : string.Join(", ", turned.Select(t => t.name + " " + t.angle.ToString("0", CultureInfo.InvariantCulture)));
+        }
+
+        // Rey's survivor display as the character select shows it: put in the scene, then skinned.
+        public Transform Display(int skin)
+        {
+            var model = Object.Instantiate(ContentManager.survivorDefs.First(s => s.cachedName == "RayRisk").displayPrefab).GetComponentInChildren<CharacterModel>();
+            model.GetComponent<ModelSkinController>().ApplySkin(skin);
+            return model.transform;
+        }
+
+        // A model's renderers (where, drawn or hidden, mesh, material, texture, bones), its renderer
+        // list, the hand markers and where the sword and gun sit in the hands.
+        public static string Model(Transform model)
+        {
+            var text = new StringBuilder();
+            foreach (var r in model.GetComponentsInChildren<Renderer>(true))
+            {
+                var skinned = r as SkinnedMeshRenderer;
+                var filter = r.GetComponent<MeshFilter>();
+                var mesh = skinned ? skinned.sharedMesh : filter ? filter.sharedMesh : null;
+                var material = r.sharedMaterial;
+                text.AppendLine(string.Format("Renderer {0} under {1}: {2}, mesh {3}, material {4}, texture {5}{6}", r.name, r.transform.parent.name, r.forceRenderingOff ? "hidden" : "drawn",
+                    mesh ? mesh.name + " (" + mesh.vertexCount + " vertices)" : "none", material ? material.name : "-", material && material.mainTexture ? material.mainTexture.name : "-",
+                    skinned ? ", bones " + string.Join(" ", skinned.bones.Select(b => b.name)) : ""));
+            }
+            var list = model.GetComponent<CharacterModel>().baseRendererInfos;
+            text.AppendLine("Renderer list: " + string.Join(", ", list.Select(i => i.renderer.name + " (" + i.defaultMaterial.name + ")")));
+            var locator = model.GetComponent<ChildLocator>();
+            foreach (var marker in new[] { "ReyHandL", "ReyHandR" })
+                text.AppendLine("Marker " + marker + ": " + (locator.FindChild(marker) ? locator.FindChild(marker).name : "-"));
+            var parts = model.GetComponentsInChildren<Transform>(true);
+            foreach (var (weapon, hand) in new[] { ("SwordModel", "hand.r"), ("GunModel", "hand.l") })
+            {
+                var w = parts.First(t => t.name == weapon);
+                var h = parts.First(t => t.name == hand);
+                text.AppendLine(weapon + " in " + hand + " at " + V(h.InverseTransformPoint(w.position)));
+            }
+            return text.ToString().TrimEnd();
+        }
+
         public string HudText()
         {
             var growth = Hud ? Hud.GetComponent<ForceGrowth>() : null;
@@ -257,9 +322,13 @@ namespace Example
                 text.AppendLine("Content pack " + pack.identifier);
                 foreach (var field in typeof(ContentPack).GetFields().Where(f => f.FieldType.Name.StartsWith("NamedAssetCollection")))
                 {
-                    var items = ((System.Collections.IEnumerable)field.GetValue(pack)).Cast<object>().Select(o => o is Type t ? t.Name : o.ToString());
+                    var items = ((System.Collections.IEnumerable)field.GetValue(pack)).Cast<object>().Select(o => o is Type t ? t.Name : o is EffectDef e ? e.prefabName : o.ToString());
                     text.AppendLine("  " + field.Name + ": " + string.Join(", ", items));
                 }
+                foreach (var family in pack.skillFamilies)
+                    text.AppendLine("  family " + family.name + ": " + string.Join(", ", family.variants.Select(v => v.skillDef.skillName)));
+                foreach (var master in pack.masterPrefabs)
+                    text.AppendLine("  master " + master.name + ": body " + master.GetComponent<CharacterMaster>().bodyPrefab.name);
                 foreach (var survivor in pack.survivorDefs)
                     text.AppendLine("  survivor " + survivor.cachedName + ": " + Language.GetString(survivor.displayNameToken) + " - " + Language.GetString(survivor.descriptionToken));
                 foreach (var skill in pack.skillDefs)
@@ -272,6 +341,7 @@ namespace Example
                     if (skins) text.AppendLine("  skins: " + string.Join(", ", skins.skins.Select(s => Language.GetString(s.nameToken))));
                 }
             }
+            text.AppendLine("ExtraSkillSlots assembly loaded: " + AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "ExtraSkillSlots"));
             return text.ToString().TrimEnd();
         }
     }

@@ -47,7 +47,7 @@ namespace Shadow.RayRisk
             fired = true;
             // The muzzle flash plays on every copy of the state, but only the authority spawns the
             // projectile.
-            if (ReyPunch.Muzzle) EffectManager.SimpleMuzzleFlash(ReyPunch.Muzzle, gameObject, step == 1 ? "ReyHandL" : "ReyHandR", false);
+            if (ReyPunch.Muzzle) EffectManager.SimpleMuzzleFlash(ReyPunch.Muzzle, gameObject, step == 0 ? "ReyHandL" : "ReyHandR", false);
             if (!isAuthority) return;
             var prefab = IsFinisher ? ReyPunch.Finisher : ReyPunch.Shot;
             if (!prefab) return;

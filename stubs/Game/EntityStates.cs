@@ -39,8 +39,9 @@ namespace EntityStates
         protected SkillLocator skillLocator => outer.GetComponent<SkillLocator>();
         protected HealthComponent healthComponent => outer.GetComponent<HealthComponent>();
         protected ModelLocator modelLocator => outer.GetComponent<ModelLocator>();
-        // The host is the server and every state its authority.
-        protected bool isAuthority => true;
+        // The host is the server and every state its authority, unless its machine plays another
+        // peer's copy of a body.
+        protected bool isAuthority => outer.hasAuthority;
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -190,6 +191,7 @@ namespace RoR2
         public SerializableEntityStateType initialStateType, mainStateType;
         [field: NonSerialized] public EntityState state { get; private set; }
         [NonSerialized] EntityState nextState;
+        [NonSerialized] internal bool hasAuthority = true;
 
         public static EntityStateMachine FindByCustomName(GameObject obj, string customName)
             => obj ? obj.GetComponents<EntityStateMachine>().FirstOrDefault(m => m.customName == customName) : null;

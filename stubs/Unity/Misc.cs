@@ -1,6 +1,7 @@
 // Stand-in for small Unity engine components (engine not available here): Light, Animator (a
-// tiny parameter and state store, no animation is played) and Joint (its anchor settings).
+// tiny parameter and state store whose one clip is a still idle pose) and Joint (its anchor settings).
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -49,6 +50,20 @@ namespace UnityEngine
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) => Play(stateName, layer, 0f);
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer, float fixedTimeOffset) => Play(stateName, layer, 0f);
         public void Update(float deltaTime) { }
+
+        // The still idle: each frame, before LateUpdate, the skeleton's bones get back the rotations
+        // they had when the animator first ran, as a playing clip rewrites them in Unity.
+        [System.NonSerialized] internal Transform[] bones;
+        [System.NonSerialized] internal Quaternion[] idle;
+        void Update()
+        {
+            if (bones == null)
+            {
+                bones = GetComponentsInChildren<SkinnedMeshRenderer>(true).SelectMany(r => r.bones).Where(b => b).Distinct().ToArray();
+                idle = bones.Select(b => b.localRotation).ToArray();
+            }
+            for (int i = 0; i < bones.Length; i++) if (bones[i]) bones[i].localRotation = idle[i];
+        }
     }
 
     public class Joint : Component

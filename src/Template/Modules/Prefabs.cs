@@ -145,7 +145,6 @@ namespace Shadow.RayRisk.Template.Modules
                 }
                 HitBox hitBox = child.GetComponent<HitBox>();
                 if (!hitBox) hitBox = child.gameObject.AddComponent<HitBox>();
-                child.gameObject.layer = LayerIndex.projectile.intVal;
                 hitBoxes.Add(hitBox);
             }
 

@@ -98,7 +98,7 @@ namespace Shadow.RayRisk.Template.Modules.BaseStates
             if (swingEffectPrefab) EffectManager.SimpleMuzzleFlash(swingEffectPrefab, gameObject, muzzleString, true);
         }
 
-        protected virtual void OnHitEnemyAuthority()
+        private void OnHitEnemyAuthority()
         {
             // The hop comes once per swing, and only in the air, keeping the attacker up while
             // juggling.
@@ -141,9 +141,9 @@ namespace Shadow.RayRisk.Template.Modules.BaseStates
 
             if (inHitPause)
             {
-                hitPauseTimer -= Time.fixedDeltaTime;
+                // Checked before counting down, so a hit stop shorter than a step still holds one.
                 if (characterMotor) characterMotor.velocity = Vector3.zero;
-                if (hitPauseTimer > 0f) return;
+                if (hitPauseTimer > 0f) { hitPauseTimer -= Time.fixedDeltaTime; return; }
                 inHitPause = false;
                 if (characterMotor) characterMotor.velocity = storedVelocity;
             }
