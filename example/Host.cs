@@ -206,6 +206,8 @@ namespace Example
                 foreach (var machine in rey.GetComponents<EntityStateMachine>())
                     text.AppendLine("  machine " + machine.customName + ": " + (machine.state != null ? machine.state.GetType().Name : "-"));
                 var model = rey.modelLocator.modelTransform;
+                var animator = model.GetComponentInChildren<Animator>();
+                if (animator && animator.states.Count > 0) text.AppendLine("  animations: " + string.Join(", ", animator.states.Values));
                 text.AppendLine("  pose: " + Pose(model.GetComponentInChildren<ReyHenryModel>()) + "; turned from idle: " + Turned(model));
                 var parts = model.GetComponentsInChildren<Transform>(true);
                 var sword = parts.FirstOrDefault(t => t.name == "SwordModel");

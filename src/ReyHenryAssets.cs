@@ -182,6 +182,9 @@ namespace Shadow.RayRisk
             // Hidden renderers are dropped from the CharacterModel list, so it stops driving their
             // materials and visibility.
             var infos = model ? model.baseRendererInfos.Where(i => !hidden.Contains(i.renderer)).ToList() : new List<CharacterModel.RendererInfo>();
+            // Both parts are loaded (and cached) before anything is hidden, so a bad or missing
+            // mesh file is refused with Henry's model left whole.
+            foreach (string name in new[] { "Body", "Teeth" }) Load(name);
             foreach (var r in hidden)
             {
                 // Turning rendering off and also clearing the mesh keeps the hidden parts from

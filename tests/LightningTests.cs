@@ -126,20 +126,21 @@ namespace Tests
             Assert.Empty(Engine.Errors);
         }
 
-        // With nobody in the 4 degree cone, a tracer runs to the ground the aim meets or 256 m out.
+        // With nobody in the 4 degree cone, a tracer runs to the ground the aim meets, or 256 m out.
         [Theory]
-        [InlineData(0f, 0f, 30f, 30f)]
-        [InlineData(0f, 40f, 30f, 256f)]
-        public void LightningPistolWithNobodyAheadDrawsATracer(float x, float y, float z, float length)
+        [InlineData(0f, 0f, 30f)]
+        [InlineData(0f, 40f, 30f)]
+        public void LightningPistolWithNobodyAheadDrawsATracer(float x, float y, float z)
         {
             var host = World.Fresh();
             var aside = host.SpawnEnemy("Lemurian", new Vector3(10, 0, 20));
-            var rey = Rey(host, "secondary", "LightningGun", new Vector3(x, y, z));
+            var target = new Vector3(x, y, z);
+            var rey = Rey(host, "secondary", "LightningGun", target);
             var origin = rey.inputBank.aimOrigin;
             host.Press("secondary");
             Engine.Advance(0.5f);
             var tracer = Assert.Single(Effects("TracerGoldGat"));
-            var expected = origin + (new Vector3(x, y, z) - origin).normalized * (y == 0f ? Vector3.Distance(origin, new Vector3(x, y, z)) : length);
+            var expected = y == 0f ? target : origin + (target - origin).normalized * 256f;
             Assert.True(Vector3.Distance(expected, tracer.origin) < 0.05f, tracer.origin.ToString());
             Assert.Empty(OrbManager.sent);
             Assert.Equal(0f, Lost(aside));
@@ -228,8 +229,8 @@ namespace Tests
             host.Aim(new Vector3(30, 0, 0));
             Engine.Advance(1.5f);
             var points = Effects(ReyLightning.StrikeImpact.name).Select(e => e.origin).ToList();
-            Assert.Equal(5, points.Distinct().Count() == 1 ? points.Count : -1);
-            var point = points[0];
+            Assert.Equal(5, points.Count);
+            var point = Assert.Single(points.Distinct());
             if (y > 100f) Assert.True(Vector3.Distance(aim.GetPoint(250f), point) < 0.05f, point.ToString());
             else
             {

@@ -30,7 +30,6 @@ namespace Tests
         {
             var host = World.Fresh();
             var henry = FreshHenry().transform;
-            Vector3 grip = Part(henry, "hand.r").InverseTransformPoint(Part(henry, "SwordModel").position);
             foreach (var model in new[] { Spawn(host).modelLocator.modelTransform, host.Display(0) })
             {
                 var source = (SkinnedMeshRenderer)Renderer(model, "HenryMesh");
@@ -47,6 +46,7 @@ namespace Tests
                     Assert.Equal("SwordBase", Part(model, name).parent.name);
                 foreach (var (weapon, hand) in new[] { ("SwordModel", "hand.r"), ("GunModel", "hand.l") })
                 {
+                    Vector3 grip = Part(henry, hand).InverseTransformPoint(Part(henry, weapon).position);
                     Assert.NotEqual(Part(henry, hand).localPosition, Part(model, hand).localPosition);
                     Assert.True(Vector3.Distance(grip, Part(model, hand).InverseTransformPoint(Part(model, weapon).position)) < 1e-4f);
                 }
@@ -122,8 +122,9 @@ namespace Tests
                 Assert.Equal(dark ? "RayRiskSaberBladeRed" : "RayRiskSaberBlade", Renderer(m, "RayRiskSaberBlade").sharedMaterial.name);
             }
             var plain = ReyHenryAssets.LoadTexture("Body");
-            var darkTexture = Renderer(model, "RayRiskBody").sharedMaterial.mainTexture;
-            Assert.True(darkTexture.width == plain.width && darkTexture.height == plain.height);
+            var darkTexture = (Texture2D)Renderer(model, "RayRiskBody").sharedMaterial.mainTexture;
+            Func<Texture2D, int> brightness = t => t.pixels.Sum(c => c.r + c.g + c.b);
+            Assert.True(darkTexture.width == plain.width && brightness(darkTexture) < brightness(plain));
 
             Assert.Equal(ReyLooks.RedGlow, model.GetComponentsInChildren<Light>(true).Single(l => l.name == "RayRiskSaberGlow").color);
             host.Press("primary");
