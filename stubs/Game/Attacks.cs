@@ -16,7 +16,6 @@ namespace RoR2
         public static readonly LayerIndex world = new LayerIndex { intVal = 11 };
         public static readonly LayerIndex projectile = new LayerIndex { intVal = 14 };
         public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 15 };
-        public static readonly LayerIndex debris = new LayerIndex { intVal = 20 };
     }
 
     public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf, AlwaysHitSelf }

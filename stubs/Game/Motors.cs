@@ -95,8 +95,6 @@ namespace RoR2
         {
             public bool down, wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
-            public void PushState(bool newState) { wasDown = down; down = newState; }
         }
 
         public ButtonState skill1, skill2, skill3, skill4;
@@ -129,7 +127,7 @@ namespace KinematicCharacterController
 {
     public class KinematicCharacterMotor : UnityEngine.MonoBehaviour
     {
-        public float CapsuleRadius = 0.5f, CapsuleHeight = 1.82f;
+        public float CapsuleHeight = 1.82f;
         [System.NonSerialized] internal float ungroundTime;
 
         public UnityEngine.Vector3 TransientPosition => transform.position;

@@ -6,8 +6,6 @@ using System.Collections;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
-
     public struct AsyncOperationHandle<TObject> : IEnumerator
     {
         // Shared by every copy of the handle, as the game's handles share their operation.
@@ -23,8 +21,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal AsyncOperationHandle(object key) { operation = new Operation { key = key }; }
 
         public TObject Result => WaitForCompletion();
-        public bool IsDone => operation.done;
-        public AsyncOperationStatus Status => !operation.done ? AsyncOperationStatus.None : operation.result != null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
 
         public TObject WaitForCompletion()
         {

@@ -30,10 +30,6 @@ namespace UnityEngine
         public float GetFloat(string name) => floats.TryGetValue(name, out float f) ? f : 0f;
         public void SetFloat(string name, float value) => floats[name] = value;
         public void SetFloat(string name, float value, float dampTime, float deltaTime) => floats[name] = value;
-        public bool GetBool(string name) => bools.TryGetValue(name, out bool b) && b;
-        public void SetBool(string name, bool value) => bools[name] = value;
-        public void SetTrigger(string name) => bools[name] = true;
-        public void ResetTrigger(string name) => bools[name] = false;
 
         public int GetLayerIndex(string layerName)
         {
@@ -41,7 +37,6 @@ namespace UnityEngine
             if (i < 0) { layers.Add(layerName); i = layers.Count - 1; }
             return i;
         }
-        public void SetLayerWeight(int layerIndex, float weight) { }
 
         public void Play(string stateName) => Play(stateName, -1, 0f);
         public void Play(string stateName, int layer) => Play(stateName, layer, 0f);

@@ -13,8 +13,6 @@ namespace UnityEngine
         readonly int id = ++nextId;
         [NonSerialized] internal bool destroyed;
         public virtual string name { get; set; } = "";
-
-        public int GetInstanceID() => id;
         public override string ToString() => name;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
         public override int GetHashCode() => id;
@@ -31,7 +29,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Engine.Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) => Engine.Destroy(obj, t);
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object obj) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Instantiate(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Instantiate(original, parent, null, null);
@@ -147,15 +144,11 @@ namespace UnityEngine
                 if (gameObject != null && gameObject.inScene && gameObject.activeInHierarchy) Engine.EnabledChanged(this, value);
             }
         }
-        public bool isActiveAndEnabled => isEnabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
     {
-        public Coroutine StartCoroutine(System.Collections.IEnumerator routine) { Engine.Run(routine); return new Coroutine(); }
     }
-
-    public sealed class Coroutine { }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 }

@@ -46,13 +46,6 @@ namespace UnityEngine
         static GradientColorKey[] Sorted(GradientColorKey[] keys) => (keys ?? new GradientColorKey[0]).OrderBy(k => k.time).ToArray();
         static GradientAlphaKey[] Sorted(GradientAlphaKey[] keys) => (keys ?? new GradientAlphaKey[0]).OrderBy(k => k.time).ToArray();
 
-        public Color Evaluate(float time)
-        {
-            Color c = Sample(_colorKeys.Select(k => (k.time, (Color)k.color)).ToArray(), time, Color.white);
-            c.a = Sample(_alphaKeys.Select(k => (k.time, new Color(k.alpha, 0, 0))).ToArray(), time, Color.white).r;
-            return c;
-        }
-
         Color Sample((float time, Color value)[] keys, float t, Color none)
         {
             if (keys.Length == 0) return none;
@@ -103,8 +96,6 @@ namespace UnityEngine
 
             public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
             public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
-            public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
@@ -125,8 +116,6 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule(this);
         public TrailModule trails => new TrailModule(this);
-
-        public bool isPlaying => playing;
         public void Play() => Play(true);
         public void Play(bool withChildren) { foreach (var p in Family(withChildren)) p.playing = true; }
         public void Stop() => Stop(true);
@@ -190,7 +179,6 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public float time { get; set; } = 5f;
-        public float widthMultiplier { get; set; } = 1f;
         public bool emitting { get; set; } = true;
         public void Clear() { }
     }
@@ -200,20 +188,11 @@ namespace UnityEngine
         Vector3[] points = new Vector3[2];
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public bool useWorldSpace { get; set; } = true;
         public int positionCount
         {
             get => points.Length;
             set => Array.Resize(ref points, Math.Max(0, value));
         }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
-        public void SetPositions(Vector3[] positions)
-        {
-            for (int i = 0; i < positions.Length && i < points.Length; i++) points[i] = positions[i];
-        }
     }
 }

@@ -43,7 +43,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Bounds bounds => new Bounds(transform.position, Vector3.one * 2f * Extent);
         internal abstract float Extent { get; }
         // The point of this collider nearest to the given point (the point itself when inside).

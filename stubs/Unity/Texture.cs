@@ -114,20 +114,6 @@ namespace UnityEngine
         }
 
         public Color32[] GetPixels32() { CheckReadable(); return (Color32[])pixels.Clone(); }
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            var result = new Color[pixels.Length];
-            for (int i = 0; i < pixels.Length; i++) result[i] = pixels[i];
-            return result;
-        }
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            if (wrapMode == TextureWrapMode.Repeat) { x = ((x % w) + w) % w; y = ((y % h) + h) % h; }
-            else { x = Mathf.Clamp(x, 0, w - 1); y = Mathf.Clamp(y, 0, h - 1); }
-            return pixels[y * w + x];
-        }
 
         public void SetPixels32(Color32[] colors)
         {
@@ -140,11 +126,6 @@ namespace UnityEngine
             CheckReadable();
             if (colors == null || colors.Length != w * h) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data in the texture");
             for (int i = 0; i < colors.Length; i++) pixels[i] = colors[i];
-        }
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = color;
         }
 
         public void Apply() => Apply(true, false);
