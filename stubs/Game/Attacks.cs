@@ -41,6 +41,16 @@ namespace RoR2
             return !victimTeam || victimTeam.teamIndex != team;
         }
 
+        // The enemy hurtboxes (colliders on entityPrecise) reaching within the radius of the point.
+        internal static IEnumerable<(Collider collider, HurtBox hurtBox)> Overlap(Vector3 position, float radius, TeamIndex team, GameObject attacker, AttackerFiltering filtering)
+        {
+            foreach (Collider collider in Physics.OverlapSphere(position, radius, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
+            {
+                var hurtBox = collider.GetComponent<HurtBox>();
+                if (hurtBox && Enemy(hurtBox.healthComponent, team, attacker, filtering)) yield return (collider, hurtBox);
+            }
+        }
+
         internal static void Deal(HealthComponent health, DamageInfo info)
         {
             if (info.inflictedHurtbox) info.ModifyDamageInfo(info.inflictedHurtbox.damageModifier);
@@ -79,10 +89,8 @@ namespace RoR2
         public Result Fire()
         {
             var nearest = new Dictionary<HealthComponent, (HurtBox hurtBox, float distance)>();
-            foreach (Collider collider in Physics.OverlapSphere(position, radius, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
+            foreach (var (collider, hurtBox) in Hits.Overlap(position, radius, teamIndex, attacker, attackerFiltering))
             {
-                var hurtBox = collider.GetComponent<HurtBox>();
-                if (!hurtBox || !Hits.Enemy(hurtBox.healthComponent, teamIndex, attacker, attackerFiltering)) continue;
                 float distance = (collider.Closest(position) - position).magnitude;
                 if (!nearest.TryGetValue(hurtBox.healthComponent, out var found) || distance < found.distance)
                     nearest[hurtBox.healthComponent] = (hurtBox, distance);
@@ -113,11 +121,10 @@ namespace RoR2
 
     public class BullseyeSearch
     {
-        public enum SortMode { None, Distance, Angle, DistanceAndAngle }
+        public enum SortMode { None, Distance, DistanceAndAngle }
 
         public Vector3 searchOrigin;
         public Vector3 searchDirection;
-        public float minDistanceFilter;
         public float maxDistanceFilter = float.PositiveInfinity;
         public float maxAngleFilter = 180f;
         public TeamMask teamMaskFilter = TeamMask.all;
@@ -138,14 +145,13 @@ namespace RoR2
                 if (!hurtBox || !hurtBox.healthComponent || !body.teamComponent || !teamMaskFilter.HasTeam(body.teamComponent.teamIndex)) continue;
                 Vector3 delta = hurtBox.transform.position - searchOrigin;
                 float distance = delta.magnitude;
-                if (distance < minDistanceFilter || distance > maxDistanceFilter) continue;
+                if (distance > maxDistanceFilter) continue;
                 float dot = searchDirection.sqrMagnitude > 1e-6f && distance > 1e-6f ? Vector3.Dot(searchDirection.normalized, delta / distance) : 1f;
                 if (aimed && dot < minDot) continue;
                 candidates.Add((hurtBox, distance, dot));
             }
             // DistanceAndAngle: distance weighted by the angle off the aim (x1 on it, x2 at 90 degrees).
             if (sortMode == SortMode.Distance) candidates = candidates.OrderBy(c => c.distance).ToList();
-            else if (sortMode == SortMode.Angle) candidates = candidates.OrderByDescending(c => c.dot).ToList();
             else if (sortMode == SortMode.DistanceAndAngle) candidates = candidates.OrderBy(c => c.distance * (2f - c.dot)).ToList();
         }
 
@@ -186,7 +192,6 @@ namespace RoR2
         public float procCoefficient = 1f;
         public GameObject hitEffectPrefab;
         public Vector3 forceVector;
-        public float pushAwayForce;
         public HitBoxGroup hitBoxGroup;
         public bool isCrit;
         public DamageTypeCombo damageType;
@@ -196,7 +201,7 @@ namespace RoR2
         // Each health component is hit once per OverlapAttack.
         readonly List<HealthComponent> ignoredHealthComponentList = new List<HealthComponent>();
 
-        public bool Fire(List<HurtBox> hitResults = null)
+        public bool Fire()
         {
             if (!hitBoxGroup) return false;
             bool hitAny = false;
@@ -205,22 +210,21 @@ namespace RoR2
                 if (!box || !box.gameObject.activeInHierarchy) continue;
                 Transform t = box.transform;
                 Vector3 scale = t.lossyScale, half = new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z)) / 2f;
-                foreach (Collider collider in Physics.OverlapSphere(t.position, half.magnitude, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
+                foreach (var (collider, hurtBox) in Hits.Overlap(t.position, half.magnitude, teamIndex, attacker, attackerFiltering))
                 {
-                    var hurtBox = collider.GetComponent<HurtBox>();
-                    if (!hurtBox || !Hits.Enemy(hurtBox.healthComponent, teamIndex, attacker, attackerFiltering) || ignoredHealthComponentList.Contains(hurtBox.healthComponent)) continue;
+                    if (ignoredHealthComponentList.Contains(hurtBox.healthComponent)) continue;
                     Vector3 local = Quaternion.Inverse(t.rotation) * (collider.Closest(t.position) - t.position);
                     if (Mathf.Abs(local.x) > half.x + 0.01f || Mathf.Abs(local.y) > half.y + 0.01f || Mathf.Abs(local.z) > half.z + 0.01f) continue;
                     HealthComponent health = hurtBox.healthComponent;
                     ignoredHealthComponentList.Add(health);
-                    Vector3 position = hurtBox.transform.position, away = attacker ? position - attacker.transform.position : Vector3.zero;
+                    Vector3 position = hurtBox.transform.position;
                     Hits.Deal(health, new DamageInfo
                     {
                         attacker = attacker,
                         inflictor = inflictor,
                         damage = damage,
                         crit = isCrit,
-                        force = forceVector + (away.sqrMagnitude > 1e-6f ? away.normalized * pushAwayForce : Vector3.zero),
+                        force = forceVector,
                         position = position,
                         procCoefficient = procCoefficient,
                         damageType = damageType,
@@ -229,7 +233,6 @@ namespace RoR2
                     });
                     if (hitEffectPrefab) EffectManager.SpawnEffect(hitEffectPrefab, new EffectData { origin = position }, true);
                     if (impactSound != Audio.NetworkSoundEventIndex.Invalid) Audio.EntitySoundManager.EmitSoundServer(impactSound, health.gameObject);
-                    hitResults?.Add(hurtBox);
                     hitAny = true;
                 }
             }

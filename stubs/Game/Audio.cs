@@ -1,6 +1,6 @@
 // Stand-in for Risk of Rain 2's networked sound events (RoR2, RoR2.Audio; the game is not available
-// here): each NetworkSoundEventDef takes the next index when made, and EntitySoundManager plays the
-// def's event through Util.PlaySound, which records it.
+// here): the catalog gives each loaded NetworkSoundEventDef the next index, and EntitySoundManager
+// plays the def's event through Util.PlaySound, which records it.
 using System.Collections.Generic;
 using RoR2.Audio;
 using UnityEngine;
@@ -9,14 +9,22 @@ namespace RoR2
 {
     public class NetworkSoundEventDef : ScriptableObject
     {
-        internal static readonly List<NetworkSoundEventDef> all = new List<NetworkSoundEventDef>();
         public string eventName;
-        public NetworkSoundEventIndex index;
+        public NetworkSoundEventIndex index = NetworkSoundEventIndex.Invalid;
+    }
 
-        public NetworkSoundEventDef()
+    public static class NetworkSoundEventCatalog
+    {
+        internal static readonly List<NetworkSoundEventDef> defs = new List<NetworkSoundEventDef>();
+
+        internal static void Register(IEnumerable<NetworkSoundEventDef> newDefs)
         {
-            index = (NetworkSoundEventIndex)all.Count;
-            all.Add(this);
+            foreach (var def in newDefs)
+                if (def && def.index == NetworkSoundEventIndex.Invalid)
+                {
+                    def.index = (NetworkSoundEventIndex)defs.Count;
+                    defs.Add(def);
+                }
         }
     }
 }
@@ -30,7 +38,7 @@ namespace RoR2.Audio
         public static void EmitSoundServer(NetworkSoundEventIndex networkSoundEventIndex, GameObject entity)
         {
             int i = (int)networkSoundEventIndex;
-            if (i >= 0 && i < NetworkSoundEventDef.all.Count) Util.PlaySound(NetworkSoundEventDef.all[i].eventName, entity);
+            if (i >= 0 && i < NetworkSoundEventCatalog.defs.Count) Util.PlaySound(NetworkSoundEventCatalog.defs[i].eventName, entity);
         }
     }
 }

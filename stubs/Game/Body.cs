@@ -28,7 +28,6 @@ namespace RoR2
         public float levelMaxHealth, levelRegen, levelDamage;
         public float sprintingSpeedMultiplier = 1.45f;
         public uint skinIndex;
-        public BodyIndex bodyIndex { get; internal set; } = BodyIndex.None;
 
         public CharacterMaster master { get; internal set; }
         public bool isBoss { get; internal set; }
@@ -42,7 +41,7 @@ namespace RoR2
         public float crit { get; internal set; }
         public float moveSpeed { get; internal set; }
         public float acceleration { get; internal set; }
-        internal float aimTimer, spreadBloom;
+        internal float aimTimer;
 
         [NonSerialized] int[] buffs = new int[0];
         [NonSerialized] readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
@@ -52,7 +51,6 @@ namespace RoR2
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
         public InputBankTest inputBank => GetComponent<InputBankTest>();
-        public SkillLocator skillLocator => GetComponent<SkillLocator>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
         public HurtBoxGroup hurtBoxGroup
         {
@@ -85,7 +83,6 @@ namespace RoR2
         {
             float dt = Time.fixedDeltaTime;
             aimTimer = Mathf.Max(0f, aimTimer - dt);
-            spreadBloom = Mathf.Max(0f, spreadBloom - dt);
             foreach (var timed in timedBuffs.ToArray())
             {
                 timed.timer -= dt;
@@ -120,7 +117,8 @@ namespace RoR2
         }
 
         public void SetAimTimer(float duration) => aimTimer = duration;
-        public void AddSpreadBloom(float value) => spreadBloom = Mathf.Min(spreadBloom + value, 4f);
+        // The crosshair's spread: there is no crosshair here.
+        public void AddSpreadBloom(float value) { }
 
         public void AddBuff(BuffDef buffDef) { if (buffDef) AddBuff(buffDef.buffIndex); }
         public void AddBuff(BuffIndex buffType) => SetBuffCount(buffType, GetBuffCount(buffType) + 1);

@@ -41,10 +41,7 @@ namespace RoR2.ContentManagement
     public class NamedAssetCollection<T> : IEnumerable<T>
     {
         readonly List<T> assets = new List<T>();
-        public int Length => assets.Count;
         public void Add(T[] newAssets) => assets.AddRange(newAssets);
-        public T Find(string assetName) => assets.FirstOrDefault(a => Name(a) == assetName);
-        internal static string Name(T asset) => asset is UnityEngine.Object o ? o.name : asset is Type t ? t.Name : asset?.ToString();
         public IEnumerator<T> GetEnumerator() => assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -90,7 +87,6 @@ namespace RoR2.ContentManagement
         // Every pack loaded so far, for the host to show.
         internal static readonly List<ContentPack> loadedPacks = new List<ContentPack>();
         public static SurvivorDef[] survivorDefs => loadedPacks.SelectMany(p => p.survivorDefs).ToArray();
-        static int effectCount;
 
         // The game's content loading: collect the providers, run each one's three steps in order (all
         // static loads, then all packs, then all finalizes), then register the packs in the catalogs.
@@ -112,14 +108,9 @@ namespace RoR2.ContentManagement
             foreach (var pack in packs)
             {
                 BuffCatalog.Register(pack.buffDefs);
-                SkillCatalog.Register(pack.skillDefs);
+                NetworkSoundEventCatalog.Register(pack.networkSoundEventDefs);
                 BodyCatalog.Register(pack.bodyPrefabs);
                 MasterCatalog.Register(pack.masterPrefabs);
-                foreach (var def in pack.effectDefs.Where(d => d != null && d.index == EffectIndex.Invalid))
-                {
-                    def.index = (EffectIndex)effectCount++;
-                    if (def.prefabEffectComponent) def.prefabEffectComponent.effectIndex = def.index;
-                }
             }
             loadedPacks.AddRange(packs);
             return packs;
@@ -142,10 +133,7 @@ namespace RoR2
 
     public class UnlockableDef : ScriptableObject
     {
-        public string cachedName;
     }
-
-    public enum BodyIndex { None = -1 }
 
     // Bodies by name: the loaded packs' bodies, then the game's own ("LemurianBody", ...).
     public static class BodyCatalog
@@ -158,12 +146,7 @@ namespace RoR2
         internal static void Register(IEnumerable<GameObject> prefabs)
         {
             foreach (var prefab in prefabs)
-            {
-                var body = prefab ? prefab.GetComponent<CharacterBody>() : null;
-                if (!body || bodyPrefabs.Contains(prefab)) continue;
-                body.bodyIndex = (BodyIndex)bodyPrefabs.Count;
-                bodyPrefabs.Add(prefab);
-            }
+                if (prefab && prefab.GetComponent<CharacterBody>() && !bodyPrefabs.Contains(prefab)) bodyPrefabs.Add(prefab);
         }
     }
 

@@ -7,8 +7,6 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum EffectIndex { Invalid = -1 }
-
     public class EffectData
     {
         public Vector3 origin;
@@ -23,26 +21,13 @@ namespace RoR2
 
     public class EffectDef
     {
-        GameObject _prefab;
         public EffectDef(GameObject prefab) { this.prefab = prefab; }
-        public GameObject prefab
-        {
-            get => _prefab;
-            set
-            {
-                _prefab = value;
-                prefabName = value ? value.name : null;
-                prefabEffectComponent = value ? value.GetComponent<EffectComponent>() : null;
-            }
-        }
-        public string prefabName { get; private set; }
-        public EffectComponent prefabEffectComponent { get; private set; }
-        public EffectIndex index { get; set; } = EffectIndex.Invalid;
+        public GameObject prefab { get; set; }
+        public string prefabName => prefab ? prefab.name : null;
     }
 
     public class EffectComponent : MonoBehaviour
     {
-        public EffectIndex effectIndex = EffectIndex.Invalid;
         [NonSerialized] public EffectData effectData;
         public bool applyScale;
         public bool noEffectData;
@@ -81,14 +66,12 @@ namespace RoR2
         [Serializable]
         public class OmniEffectElement
         {
-            public ParticleSystem particleSystem;
             public Material particleSystemOverrideMaterial;
         }
 
         [Serializable]
         public class OmniEffectGroup
         {
-            public string name;
             public OmniEffectElement[] omniEffectElements;
         }
 
@@ -115,9 +98,8 @@ namespace RoR2
         internal sealed class Spawned
         {
             internal string name;
-            internal Vector3 origin, start;
+            internal Vector3 origin;
             internal float dataScale, scale;
-            internal GameObject instance;
         }
 
         internal static readonly List<Spawned> spawned = new List<Spawned>();
@@ -136,8 +118,8 @@ namespace RoR2
             if (!effect.GetComponent<DestroyOnTimer>()) UnityEngine.Object.Destroy(effect, 1f);
             spawned.Add(new Spawned
             {
-                name = effectPrefab.name, origin = effectData.origin, start = effectData.start,
-                dataScale = effectData.scale, scale = effect.transform.localScale.x, instance = effect,
+                name = effectPrefab.name, origin = effectData.origin,
+                dataScale = effectData.scale, scale = effect.transform.localScale.x,
             });
         }
 

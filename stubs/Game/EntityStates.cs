@@ -27,7 +27,6 @@ namespace EntityStates
     public class EntityState
     {
         public EntityStateMachine outer;
-        protected float age { get; set; }
         protected float fixedAge { get; set; }
 
         protected GameObject gameObject => outer.gameObject;
@@ -37,7 +36,6 @@ namespace EntityStates
         protected CharacterDirection characterDirection => outer.GetComponent<CharacterDirection>();
         protected InputBankTest inputBank => outer.GetComponent<InputBankTest>();
         protected SkillLocator skillLocator => outer.GetComponent<SkillLocator>();
-        protected HealthComponent healthComponent => outer.GetComponent<HealthComponent>();
         protected ModelLocator modelLocator => outer.GetComponent<ModelLocator>();
         // The host is the server and every state its authority, unless its machine plays another
         // peer's copy of a body.
@@ -46,7 +44,7 @@ namespace EntityStates
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
-        public virtual void Update() => age += Time.deltaTime;
+        public virtual void Update() { }
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
@@ -59,18 +57,10 @@ namespace EntityStates
             return model ? model.GetComponentInChildren<Animator>() : null;
         }
 
-        protected void PlayAnimation(string layerName, string animationStateName)
-        {
-            var animator = GetModelAnimator();
-            if (animator) animator.Play(animationStateName, animator.GetLayerIndex(layerName));
-        }
-
         protected void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration, float transition = 0f)
         {
             var animator = GetModelAnimator();
-            if (!animator) return;
-            if (duration > 0f) animator.SetFloat(playbackRateParam, 1f);
-            animator.CrossFadeInFixedTime(animationStateName, transition, animator.GetLayerIndex(layerName));
+            if (animator) animator.CrossFadeInFixedTime(animationStateName, transition, animator.GetLayerIndex(layerName));
         }
 
         protected void PlayCrossfade(string layerName, string animationStateName, string playbackRateParam, float duration, float crossfadeDuration)
@@ -79,7 +69,7 @@ namespace EntityStates
 
     public class BaseState : EntityState
     {
-        protected float attackSpeedStat = 1f, damageStat, critStat, moveSpeedStat;
+        protected float attackSpeedStat = 1f, damageStat, critStat;
 
         public override void OnEnter()
         {
@@ -88,13 +78,11 @@ namespace EntityStates
             attackSpeedStat = characterBody.attackSpeed;
             damageStat = characterBody.damage;
             critStat = characterBody.crit;
-            moveSpeedStat = characterBody.moveSpeed;
         }
 
         protected Ray GetAimRay() => inputBank ? inputBank.GetAimRay() : new Ray(transform.position, transform.forward);
         protected bool RollCrit() => characterBody && characterBody.master && Util.CheckRoll(critStat, characterBody.master);
         protected TeamIndex GetTeam() => TeamComponent.GetObjectTeam(gameObject);
-        protected void StartAimMode(float duration = 2f, bool snap = false) => StartAimMode(GetAimRay(), duration, snap);
         protected void StartAimMode(Ray aimRay, float duration = 2f, bool snap = false)
         {
             if (characterDirection) characterDirection.forward = aimRay.direction;

@@ -21,6 +21,16 @@ namespace RoR2
 
         internal static void Register(string key, Func<Object> build) => builders[key] = build;
 
+        // For the builders: a prefab root (outside the scene) and a child under one of its parts.
+        internal static GameObject Prefab(string name) => new GameObject(name) { isPrefab = true };
+        internal static GameObject Child(GameObject parent, string name, Vector3 localPosition = default)
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            child.transform.localPosition = localPosition;
+            return child;
+        }
+
         internal static Object Find(string key)
         {
             if (key == null) return null;

@@ -7,6 +7,7 @@ using EntityStates;
 using KinematicCharacterController;
 using RoR2.Skills;
 using UnityEngine;
+using static RoR2.GameAssets;
 using Object = UnityEngine.Object;
 
 namespace RoR2
@@ -30,7 +31,7 @@ namespace RoR2
         // with a capsule hurt box on entityPrecise, and the "Body" and "Weapon" state machines.
         static GameObject Body(string name, string modelName, TeamIndex team, float health, float regen, float armor, float damage, float speed, float mass, float height, bool survivor = false)
         {
-            var root = new GameObject(name) { isPrefab = true };
+            var root = Prefab(name);
             var body = root.AddComponent<CharacterBody>();
             body.baseNameToken = name.Replace("Body", "").ToUpperInvariant() + "_BODY_NAME";
             body.baseMaxHealth = health;
@@ -47,14 +48,14 @@ namespace RoR2
             var direction = root.AddComponent<CharacterDirection>();
             root.AddComponent<InputBankTest>();
             root.AddComponent<SkillLocator>();
-            body.aimOriginTransform = Child(root.transform, "AimOrigin", Vector3.up * (height * 0.3f)).transform;
+            body.aimOriginTransform = Child(root, "AimOrigin", Vector3.up * (height * 0.3f)).transform;
 
-            var modelBase = Child(root.transform, "ModelBase", Vector3.down * (height / 2f));
-            var model = Child(modelBase.transform, modelName, Vector3.zero);
+            var modelBase = Child(root, "ModelBase", Vector3.down * (height / 2f));
+            var model = Child(modelBase, modelName);
             model.AddComponent<CharacterModel>().body = body;
             model.AddComponent<ChildLocator>();
             var group = model.AddComponent<HurtBoxGroup>();
-            var hurtObject = Child(model.transform, "HurtBox", Vector3.up * (height / 2f));
+            var hurtObject = Child(model, "HurtBox", Vector3.up * (height / 2f));
             hurtObject.layer = LayerIndex.entityPrecise.intVal;
             var capsule = hurtObject.AddComponent<CapsuleCollider>();
             capsule.height = height;
@@ -80,14 +81,6 @@ namespace RoR2
             death.deathStateMachine = main;
             death.idleStateMachine = new[] { weapon };
             return root;
-        }
-
-        static GameObject Child(Transform parent, string name, Vector3 localPosition)
-        {
-            var child = new GameObject(name);
-            child.transform.SetParent(parent, false);
-            child.transform.localPosition = localPosition;
-            return child;
         }
 
         static EntityStateMachine Machine(GameObject root, string name, Type main, Type initial)
@@ -121,7 +114,7 @@ namespace RoR2
 
         static GameObject Master(string name, GameObject bodyPrefab, TeamIndex team)
         {
-            var root = new GameObject(name) { isPrefab = true };
+            var root = Prefab(name);
             var master = root.AddComponent<CharacterMaster>();
             master.bodyPrefab = bodyPrefab;
             master.teamIndex = team;

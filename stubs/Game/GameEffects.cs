@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.UI;
+using static RoR2.GameAssets;
 
 namespace RoR2
 {
@@ -47,20 +48,6 @@ namespace RoR2
             });
         }
 
-        static GameObject Prefab(string name)
-        {
-            var prefab = new GameObject(name);
-            prefab.isPrefab = true;
-            return prefab;
-        }
-
-        static GameObject Child(GameObject parent, string name)
-        {
-            var child = new GameObject(name);
-            child.transform.SetParent(parent.transform, false);
-            return child;
-        }
-
         // A Cloud Remap material of this colour, shared as the game shares its materials.
         static Material CloudRemap(Color color)
         {
@@ -85,9 +72,8 @@ namespace RoR2
         }
 
         // Coloured particles (two systems), a light, and a line or trail when asked.
-        static ParticleSystem Dress(GameObject root, Color color, bool line, bool trail)
+        static void Dress(GameObject root, Color color, bool line, bool trail)
         {
-            ParticleSystem first = null;
             foreach (string name in new[] { "Particles", "Sparks" })
             {
                 var particles = Child(root, name).AddComponent<ParticleSystem>();
@@ -101,7 +87,6 @@ namespace RoR2
                 var renderer = particles.gameObject.AddComponent<ParticleSystemRenderer>();
                 renderer.sharedMaterial = CloudRemap(color);
                 renderer.trailMaterial = CloudRemap(color);
-                if (!first) first = particles;
             }
             var light = Child(root, "Light").AddComponent<Light>();
             light.color = color;
@@ -118,7 +103,6 @@ namespace RoR2
                 trailRenderer.startColor = trailRenderer.endColor = color;
                 trailRenderer.sharedMaterial = CloudRemap(color);
             }
-            return first;
         }
 
         static GameObject Effect(string name, Color color, bool applyScale = false, bool parent = false, bool line = false, bool omni = false)
@@ -129,14 +113,13 @@ namespace RoR2
             component.parentToReferencedTransform = parent;
             component.positionAtReferencedTransform = parent;
             effect.AddComponent<DestroyOnTimer>().duration = 1f;
-            ParticleSystem particles = Dress(effect, color, line, false);
+            Dress(effect, color, line, false);
             if (omni)
                 effect.AddComponent<OmniEffect>().omniEffectGroups = new[]
                 {
                     new OmniEffect.OmniEffectGroup
                     {
-                        name = "Burst",
-                        omniEffectElements = new[] { new OmniEffect.OmniEffectElement { particleSystem = particles, particleSystemOverrideMaterial = CloudRemap(color) } },
+                        omniEffectElements = new[] { new OmniEffect.OmniEffectElement { particleSystemOverrideMaterial = CloudRemap(color) } },
                     },
                 };
             return effect;

@@ -26,12 +26,9 @@ namespace RoR2
             if (damageInfo.crit) damage *= 2f;
             if ((damageInfo.damageType.damageType & DamageType.WeakPointHit) != 0) damage *= 1.5f;
             float armor = body ? body.armor : 0f;
-            if ((damageInfo.damageType.damageType & DamageType.BypassArmor) == 0)
-                damage *= armor >= 0f ? 1f - armor / (armor + 100f) : 2f - 100f / (100f - armor);
+            damage *= armor >= 0f ? 1f - armor / (armor + 100f) : 2f - 100f / (100f - armor);
             damage = Mathf.Max(0f, damage);
-
-            float before = health;
-            health = Mathf.Max((damageInfo.damageType.damageType & DamageType.NonLethal) != 0 ? Mathf.Min(1f, before) : 0f, health - damage);
+            health = Mathf.Max(0f, health - damage);
 
             if (!(damageInfo.canRejectForce && IsImmuneToPhysicsForces()) && damageInfo.force != Vector3.zero)
                 TakeDamageForce(damageInfo.force, false, false);
@@ -65,7 +62,7 @@ namespace RoR2
     [Flags]
     public enum DamageType : uint
     {
-        Generic = 0, NonLethal = 1, BypassArmor = 2, WeakPointHit = 16, Stun1s = 32, Freeze2s = 256,
+        Generic = 0, WeakPointHit = 16, Stun1s = 32, Freeze2s = 256,
     }
 
     [Flags] public enum DamageTypeExtended : ulong { Generic = 0 }
@@ -112,7 +109,7 @@ namespace RoR2
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody, attackerBody;
-        public readonly CharacterMaster attackerMaster, victimMaster;
+        public readonly CharacterMaster attackerMaster;
         public readonly GameObject attacker;
         public readonly TeamIndex attackerTeamIndex, victimTeamIndex;
         public readonly float damageDealt;
@@ -123,7 +120,6 @@ namespace RoR2
             this.victim = victim;
             this.damageDealt = damageDealt;
             victimBody = victim ? victim.body : null;
-            victimMaster = victimBody ? victimBody.master : null;
             victimTeamIndex = TeamComponent.GetObjectTeam(victim ? victim.gameObject : null);
             attacker = damageInfo.attacker;
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;

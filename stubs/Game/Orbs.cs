@@ -12,7 +12,6 @@ namespace RoR2.Orbs
         public HurtBox target;
         public float duration;
         internal float arrivalTime;
-        internal bool arrived;
 
         public virtual void Begin() { }
         public virtual void OnArrival() { }
@@ -49,7 +48,6 @@ namespace RoR2.Orbs
             {
                 if (Time.fixedTime < orb.arrivalTime) continue;
                 flying.Remove(orb);
-                orb.arrived = true;
                 orb.OnArrival();
             }
         }
@@ -95,12 +93,7 @@ namespace RoR2.Orbs
                 damageType = damageType,
                 inflictedHurtbox = target,
             };
-            health.TakeDamage(info);
-            if (!info.rejected)
-            {
-                GlobalEventManager.instance.OnHitEnemy(info, health.gameObject);
-                GlobalEventManager.instance.OnHitAll(info, health.gameObject);
-            }
+            Hits.Deal(health, info);
             if (bouncesRemaining <= 0) return;
 
             if (bouncedObjects == null) bouncedObjects = new List<HealthComponent>();
@@ -122,7 +115,6 @@ namespace RoR2.Orbs
             bounce.origin = target.transform.position;
             bounce.target = next;
             bounce.bouncesRemaining = bouncesRemaining - 1;
-            bounce.arrived = false;
             OrbManager.instance.AddOrb(bounce);
         }
     }

@@ -64,7 +64,6 @@ namespace RoR2.Projectile
         public string ghostPrefabAddress;
         public float procCoefficient = 1f;
         public TeamFilter teamFilter => GetComponent<TeamFilter>();
-        internal GameObject ghost;
         Vector3 last;
         bool impacted;
 
@@ -72,7 +71,7 @@ namespace RoR2.Projectile
         {
             // The address, when set, is loaded ahead of the prefab, as the game does.
             GameObject prefab = string.IsNullOrEmpty(ghostPrefabAddress) ? ghostPrefab : GameAssets.Find(ghostPrefabAddress) as GameObject;
-            if (prefab) ghost = Instantiate(prefab, transform.position, transform.rotation, transform);
+            if (prefab) Instantiate(prefab, transform.position, transform.rotation, transform);
             last = transform.position;
         }
 
@@ -86,12 +85,8 @@ namespace RoR2.Projectile
             for (int i = 1; i <= samples && !impacted; i++)
             {
                 Vector3 p = last + path * (i / (float)samples);
-                foreach (Collider hit in Physics.OverlapSphere(p, radius, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
+                foreach (var (hit, _) in Hits.Overlap(p, radius, teamFilter ? teamFilter.teamIndex : TeamIndex.None, owner, AttackerFiltering.Default))
                 {
-                    var hurtBox = hit.GetComponent<HurtBox>();
-                    if (!hurtBox || !hurtBox.healthComponent || !hurtBox.healthComponent.alive || hurtBox.healthComponent.gameObject == owner) continue;
-                    var team = hurtBox.healthComponent.GetComponent<TeamComponent>();
-                    if (team && teamFilter && team.teamIndex == teamFilter.teamIndex) continue;
                     Impact(hit, p);
                     break;
                 }

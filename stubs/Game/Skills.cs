@@ -2,7 +2,6 @@
 // cooldown, stepped (combo) skill defs, skill families and their variants, the GenericSkill slot that
 // hands its activation state to the named state machine, and the SkillLocator.
 using System;
-using System.Collections.Generic;
 using EntityStates;
 using RoR2.Skills;
 using UnityEngine;
@@ -23,7 +22,6 @@ namespace RoR2.Skills
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
         public bool mustKeyPress, cancelSprintingOnActivation = true, canceledFromSprinting, hideCooldown;
-        public int skillIndex { get; internal set; } = -1;
 
         public virtual BaseSkillInstanceData OnAssigned(GenericSkill skillSlot) => null;
         public virtual bool IsReady(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
@@ -103,21 +101,6 @@ namespace RoR2.Skills
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
         public SkillDef defaultSkillDef => defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
-    }
-
-    public static class SkillCatalog
-    {
-        static readonly List<SkillDef> skillDefs = new List<SkillDef>();
-
-        internal static void Register(IEnumerable<SkillDef> defs)
-        {
-            foreach (var def in defs)
-                if (def && def.skillIndex < 0)
-                {
-                    def.skillIndex = skillDefs.Count;
-                    skillDefs.Add(def);
-                }
-        }
     }
 }
 

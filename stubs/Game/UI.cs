@@ -21,9 +21,7 @@ namespace RoR2.UI
         [Serializable]
         public class Header
         {
-            public string headerName;
             public HGButton headerButton;
-            public GameObject headerRoot;
         }
 
         public List<Header> headers = new List<Header>();
@@ -73,7 +71,7 @@ namespace RoR2.UI
                 var label = Node("Text", button.gameObject).AddComponent<TextMeshProUGUI>();
                 label.text = names[i];
                 label.color = new Color(0.9f, 0.9f, 0.9f, 0.6f + 0.2f * i);
-                navigation.headers.Add(new HGHeaderNavigationController.Header { headerName = names[i], headerButton = button, headerRoot = Node(names[i] + "Panel", menu.gameObject) });
+                navigation.headers.Add(new HGHeaderNavigationController.Header { headerButton = button });
             }
             navigation.headerHighlightObject = Node("Highlight", navigation.gameObject);
             Image(navigation.headerHighlightObject, new Color(1f, 1f, 1f, 0.5f));

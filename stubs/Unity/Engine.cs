@@ -44,10 +44,14 @@ namespace UnityEngine
             Time.fixedTime += Time.fixedDeltaTime;
             Time.time = Time.fixedTime;
             Time.deltaTime = Time.fixedDeltaTime;
-            foreach (var c in Live()) if (!started.Contains(c) && Alive(c)) { started.Add(c); Send(c, "Start"); }
-            foreach (var c in Live()) if (Alive(c)) Send(c, "FixedUpdate");
-            foreach (var c in Live()) if (Alive(c)) Send(c, "Update");
-            foreach (var c in Live()) if (Alive(c)) Send(c, "LateUpdate");
+            // Start runs before a component's first FixedUpdate or Update, also when it woke this step.
+            foreach (var phase in new[] { "FixedUpdate", "Update" })
+                foreach (var c in Live())
+                {
+                    if (Alive(c) && started.Add(c)) Send(c, "Start");
+                    if (Alive(c)) Send(c, phase);
+                }
+            foreach (var c in Live()) if (Alive(c) && started.Contains(c)) Send(c, "LateUpdate");
             foreach (var due in pending.Where(p => p.Key <= Time.time).ToArray())
             {
                 pending.Remove(due);
@@ -56,7 +60,10 @@ namespace UnityEngine
         }
 
         static bool Alive(Component c) => !c.destroyed && enabledOnes.Contains(c);
-        static Component[] Live() => objects.Where(o => o.inScene && o.activeInHierarchy).SelectMany(o => o.components).Where(enabledOnes.Contains).ToArray();
+        // The live components in scene order, kept until another one wakes; those gone since are
+        // skipped through Alive.
+        static Component[] live;
+        static Component[] Live() => live ?? (live = objects.Where(o => o.inScene && o.activeInHierarchy).SelectMany(o => o.components).Where(enabledOnes.Contains).ToArray());
 
         static MethodInfo Message(Type type, string name)
         {
@@ -85,7 +92,11 @@ namespace UnityEngine
         {
             if (c.destroyed) return;
             if (awoken.Add(c)) Send(c, "Awake");
-            if (!c.destroyed && IsEnabled(c) && c.gameObject.activeInHierarchy && enabledOnes.Add(c)) Send(c, "OnEnable");
+            if (!c.destroyed && IsEnabled(c) && c.gameObject.activeInHierarchy && enabledOnes.Add(c))
+            {
+                live = null;
+                Send(c, "OnEnable");
+            }
         }
 
         static void Sleep(Component c)
@@ -144,13 +155,6 @@ namespace UnityEngine
             if (awoken.Remove(c)) Send(c, "OnDestroy");
             started.Remove(c);
             c.destroyed = true;
-        }
-
-        public static void Reset()
-        {
-            foreach (var go in SceneObjects) DestroyNow(go);
-            pending.Clear();
-            Errors.Clear();
         }
 
         // Runs a coroutine to its end; nested IEnumerators (asset loads included) run in place.

@@ -1,5 +1,5 @@
 // Stand-in for small Unity engine components (engine not available here): Light, Animator (a
-// tiny parameter and state store whose one clip is a still idle pose) and Joint (its anchor settings).
+// tiny state store whose one clip is a still idle pose) and Joint (its anchor settings).
 using System.Collections.Generic;
 using System.Linq;
 
@@ -19,17 +19,9 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
         readonly List<string> layers = new List<string> { "Base Layer" };
         // The state last asked for on each layer, for anyone who wants to look.
         internal readonly Dictionary<int, string> states = new Dictionary<int, string>();
-
-        public float speed { get; set; } = 1f;
-
-        public float GetFloat(string name) => floats.TryGetValue(name, out float f) ? f : 0f;
-        public void SetFloat(string name, float value) => floats[name] = value;
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => floats[name] = value;
 
         public int GetLayerIndex(string layerName)
         {
@@ -38,13 +30,7 @@ namespace UnityEngine
             return i;
         }
 
-        public void Play(string stateName) => Play(stateName, -1, 0f);
-        public void Play(string stateName, int layer) => Play(stateName, layer, 0f);
-        public void Play(string stateName, int layer, float normalizedTime) => states[layer < 0 ? 0 : layer] = stateName;
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration) => Play(stateName, -1, 0f);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) => Play(stateName, layer, 0f);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer, float fixedTimeOffset) => Play(stateName, layer, 0f);
-        public void Update(float deltaTime) { }
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) => states[layer < 0 ? 0 : layer] = stateName;
 
         // The still idle: each frame, before LateUpdate, the skeleton's bones get back the rotations
         // they had when the animator first ran, as a playing clip rewrites them in Unity.
@@ -65,7 +51,6 @@ namespace UnityEngine
     {
         public Rigidbody connectedBody { get; set; }
         public bool autoConfigureConnectedAnchor { get; set; } = true;
-        public Vector3 anchor { get; set; }
         public Vector3 connectedAnchor { get; set; }
     }
 }

@@ -57,7 +57,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] types)
         {
             this.name = name;
@@ -72,7 +71,6 @@ namespace UnityEngine
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         internal bool inScene => !destroyed && !transform.root.gameObject.isPrefab;
-        public GameObject gameObject => this;
         public void SetActive(bool value)
         {
             if (active == value) return;
@@ -122,7 +120,6 @@ namespace UnityEngine
         public GameObject gameObject { get => owner; internal set => owner = value; }
         public override string name { get => owner != null ? owner.name : ""; set => owner.name = value; }
         public Transform transform => owner.transform;
-        public string tag => owner.tag;
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
         public T[] GetComponents<T>() => owner.GetComponents<T>();

@@ -1,6 +1,6 @@
 // Stand-in for Unity's particle, trail and line effects and gradients (engine not available
 // here): ParticleSystem with module structs that write through to their system as in Unity,
-// MinMaxGradient/MinMaxCurve, ParticleSystemRenderer, TrailRenderer, LineRenderer, Gradient.
+// MinMaxGradient, ParticleSystemRenderer, TrailRenderer, LineRenderer, Gradient.
 // Nothing is simulated; the settings are held so edits can be read back.
 using System;
 using System.Linq;
@@ -8,9 +8,7 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
     public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
     public enum GradientMode { Blend = 0, Fixed = 1, PerceptualBlend = 2 }
 
     public struct GradientColorKey
@@ -45,20 +43,6 @@ namespace UnityEngine
 
         static GradientColorKey[] Sorted(GradientColorKey[] keys) => (keys ?? new GradientColorKey[0]).OrderBy(k => k.time).ToArray();
         static GradientAlphaKey[] Sorted(GradientAlphaKey[] keys) => (keys ?? new GradientAlphaKey[0]).OrderBy(k => k.time).ToArray();
-
-        Color Sample((float time, Color value)[] keys, float t, Color none)
-        {
-            if (keys.Length == 0) return none;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (t <= keys[i].time)
-                {
-                    if (mode == GradientMode.Fixed) return keys[i].value;
-                    float span = keys[i].time - keys[i - 1].time;
-                    return Color.Lerp(keys[i - 1].value, keys[i].value, span > 0 ? (t - keys[i - 1].time) / span : 1f);
-                }
-            return keys[keys.Length - 1].value;
-        }
     }
 
     public sealed class ParticleSystem : Component
@@ -86,60 +70,24 @@ namespace UnityEngine
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
-        public struct MinMaxCurve
-        {
-            ParticleSystemCurveMode m_Mode;
-            float m_ConstantMin, m_ConstantMax;
-
-            public MinMaxCurve(float constant) : this() { m_Mode = ParticleSystemCurveMode.Constant; m_ConstantMax = constant; }
-            public MinMaxCurve(float min, float max) : this() { m_Mode = ParticleSystemCurveMode.TwoConstants; m_ConstantMin = min; m_ConstantMax = max; }
-
-            public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
-            public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
-
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-        }
-
         // The settings live on the system; the module structs only point at it, as in Unity.
         MinMaxGradient startColor = new MinMaxGradient(Color.white);
-        MinMaxCurve startLifetime = 5f, startSize = 1f, startSpeed = 5f;
-        float duration = 5f, simulationSpeed = 1f;
-        bool loop = true, playOnAwake = true;
         ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
-        ParticleSystemSimulationSpace simulationSpace;
-        bool colorOverLifetimeEnabled, colorBySpeedEnabled, trailsEnabled;
-        MinMaxGradient lifetimeColor = new MinMaxGradient(new Gradient()), speedColor = new MinMaxGradient(new Gradient());
+        bool colorOverLifetimeEnabled, colorBySpeedEnabled;
+        MinMaxGradient lifetimeColor = new MinMaxGradient(new Gradient());
         MinMaxGradient trailLifetimeColor = new MinMaxGradient(Color.white), trailColor = new MinMaxGradient(Color.white);
-        [NonSerialized] bool playing;
 
         public MainModule main => new MainModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule(this);
         public TrailModule trails => new TrailModule(this);
-        public void Play() => Play(true);
-        public void Play(bool withChildren) { foreach (var p in Family(withChildren)) p.playing = true; }
-        public void Stop() => Stop(true);
-        public void Stop(bool withChildren) { foreach (var p in Family(withChildren)) p.playing = false; }
-        public void Clear() { }
-        public void Clear(bool withChildren) { }
-        ParticleSystem[] Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
-
-        void OnEnable() { if (playOnAwake) playing = true; }
 
         public struct MainModule
         {
             readonly ParticleSystem ps;
             internal MainModule(ParticleSystem ps) { this.ps = ps; }
             public MinMaxGradient startColor { get => ps.startColor; set => ps.startColor = value; }
-            public MinMaxCurve startLifetime { get => ps.startLifetime; set => ps.startLifetime = value; }
-            public MinMaxCurve startSize { get => ps.startSize; set => ps.startSize = value; }
-            public MinMaxCurve startSpeed { get => ps.startSpeed; set => ps.startSpeed = value; }
-            public float duration { get => ps.duration; set => ps.duration = value; }
-            public float simulationSpeed { get => ps.simulationSpeed; set => ps.simulationSpeed = value; }
-            public bool loop { get => ps.loop; set => ps.loop = value; }
-            public bool playOnAwake { get => ps.playOnAwake; set => ps.playOnAwake = value; }
             public ParticleSystemScalingMode scalingMode { get => ps.scalingMode; set => ps.scalingMode = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => ps.simulationSpace; set => ps.simulationSpace = value; }
         }
 
         public struct ColorOverLifetimeModule
@@ -155,14 +103,12 @@ namespace UnityEngine
             readonly ParticleSystem ps;
             internal ColorBySpeedModule(ParticleSystem ps) { this.ps = ps; }
             public bool enabled { get => ps.colorBySpeedEnabled; set => ps.colorBySpeedEnabled = value; }
-            public MinMaxGradient color { get => ps.speedColor; set => ps.speedColor = value; }
         }
 
         public struct TrailModule
         {
             readonly ParticleSystem ps;
             internal TrailModule(ParticleSystem ps) { this.ps = ps; }
-            public bool enabled { get => ps.trailsEnabled; set => ps.trailsEnabled = value; }
             public MinMaxGradient colorOverLifetime { get => ps.trailLifetimeColor; set => ps.trailLifetimeColor = value; }
             public MinMaxGradient colorOverTrail { get => ps.trailColor; set => ps.trailColor = value; }
         }
@@ -178,9 +124,6 @@ namespace UnityEngine
     {
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public float time { get; set; } = 5f;
-        public bool emitting { get; set; } = true;
-        public void Clear() { }
     }
 
     public sealed class LineRenderer : Renderer

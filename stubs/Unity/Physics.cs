@@ -106,8 +106,6 @@ namespace UnityEngine
             Raycast(origin, direction, out _, maxDistance, layerMask, query);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = ~0, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal) =>
             Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, query);
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = ~0, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, query);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = ~0, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)
         {

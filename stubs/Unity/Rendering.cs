@@ -260,7 +260,6 @@ namespace UnityEngine
                 return id;
             }
         }
-        internal static string IdToName(int id) { lock (ids) return ids.FirstOrDefault(p => p.Value == id).Key; }
 
         public int GetPropertyCount() => properties.Count;
         public string GetPropertyName(int index) => properties[index].name;
@@ -311,7 +310,6 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(string name) => _shader != null && _shader.FindPropertyIndex(name) >= 0;
-        public bool HasProperty(int id) => HasProperty(Shader.IdToName(id));
 
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => colors.TryGetValue(id, out Color c) ? c : default;
@@ -331,38 +329,24 @@ namespace UnityEngine
 
     public sealed class MaterialPropertyBlock
     {
-        internal readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
-        internal readonly Dictionary<int, float> floats = new Dictionary<int, float>();
-        internal readonly Dictionary<int, Texture> textures = new Dictionary<int, Texture>();
+        readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
 
-        public bool isEmpty => colors.Count == 0 && floats.Count == 0 && textures.Count == 0;
-        public void Clear() { colors.Clear(); floats.Clear(); textures.Clear(); }
+        public bool isEmpty => colors.Count == 0;
+        public void Clear() => colors.Clear();
 
         public void SetColor(string name, Color value) => colors[Shader.PropertyToID(name)] = value;
-        public void SetColor(int id, Color value) => colors[id] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int id) => colors.TryGetValue(id, out Color c) ? c : default;
-        public void SetFloat(string name, float value) => floats[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int id, float value) => floats[id] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int id) => floats.TryGetValue(id, out float f) ? f : 0f;
-        public void SetTexture(string name, Texture value) => textures[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int id, Texture value) => textures[id] = value;
-        public Texture GetTexture(string name) => textures.TryGetValue(Shader.PropertyToID(name), out Texture t) ? t : null;
+        public Color GetColor(string name) => colors.TryGetValue(Shader.PropertyToID(name), out Color c) ? c : default;
 
         internal void CopyTo(MaterialPropertyBlock other)
         {
             other.Clear();
             foreach (var p in colors) other.colors[p.Key] = p.Value;
-            foreach (var p in floats) other.floats[p.Key] = p.Value;
-            foreach (var p in textures) other.textures[p.Key] = p.Value;
         }
     }
 
     public class Renderer : Component
     {
         Material[] materials_ = new Material[0];
-        [NonSerialized] bool instanced;
         [NonSerialized] readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
 
         public bool enabled { get; set; } = true;
@@ -383,32 +367,12 @@ namespace UnityEngine
                 if (materials_.Length == 0) materials_ = new Material[1];
                 else materials_ = (Material[])materials_.Clone();
                 materials_[0] = value;
-                instanced = false;
             }
         }
         public Material[] sharedMaterials
         {
             get => (Material[])materials_.Clone();
-            set { materials_ = value == null ? new Material[0] : (Material[])value.Clone(); instanced = false; }
-        }
-
-        // The first read makes the renderer's own copies, as Unity does.
-        public Material material
-        {
-            get { Instance(); return sharedMaterial; }
-            set => sharedMaterial = value;
-        }
-        public Material[] materials
-        {
-            get { Instance(); return sharedMaterials; }
-            set => sharedMaterials = value;
-        }
-        void Instance()
-        {
-            if (instanced) return;
-            for (int i = 0; i < materials_.Length; i++)
-                if (materials_[i]) materials_[i] = new Material(materials_[i]) { name = materials_[i].name + " (Instance)" };
-            instanced = true;
+            set => materials_ = value == null ? new Material[0] : (Material[])value.Clone();
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) => block.CopyTo(properties);
@@ -421,26 +385,7 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        [NonSerialized] Mesh owned;
         public Mesh sharedMesh { get; set; }
-        // The first read makes the filter's own copy, as Unity does.
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh && sharedMesh != owned) sharedMesh = owned = CopyMesh(sharedMesh, sharedMesh.name + " Instance");
-                return sharedMesh;
-            }
-            set => sharedMesh = value;
-        }
-
-        internal static Mesh CopyMesh(Mesh source, string name) => new Mesh
-        {
-            name = name,
-            vertices = source.vertices, normals = source.normals, tangents = source.tangents, uv = source.uv,
-            colors = source.colors, triangles = source.triangles, boneWeights = source.boneWeights,
-            bindposes = source.bindposes, bounds = source.bounds,
-        };
     }
 
     public class MeshRenderer : Renderer

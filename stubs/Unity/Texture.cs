@@ -51,8 +51,6 @@ namespace UnityEngine
             format = textureFormat;
             this.mipChain = mipChain;
         }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-            : this(width, height, textureFormat, mipChain) { }
 
         public override bool isReadable => readable;
         public override int mipmapCount
@@ -79,7 +77,6 @@ namespace UnityEngine
         }
 
         // Decodes a PNG (or JPG) into this texture, which takes the image's size.
-        public bool LoadImage(byte[] data) => LoadImage(data, false);
         public bool LoadImage(byte[] data, bool markNonReadable)
         {
             ImageResult image;
@@ -129,7 +126,6 @@ namespace UnityEngine
         }
 
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             CheckReadable();
@@ -137,7 +133,6 @@ namespace UnityEngine
         }
 
         // Reads from RenderTexture.active; both use bottom-up rows.
-        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
             CheckReadable();
@@ -160,15 +155,9 @@ namespace UnityEngine
 
         RenderTexture() { }
         public RenderTexture(int width, int height, int depth) => Resize(width, height);
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) => Resize(width, height);
-
-        public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture(width, height, depthBuffer);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) =>
             new RenderTexture(width, height, depthBuffer);
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.pixels = new Color32[0]; }
-        public void Release() { }
     }
 
     public static class Graphics

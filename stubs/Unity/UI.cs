@@ -10,7 +10,6 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public Sprite sprite { get; set; }
     }
 
     public class Selectable : MonoBehaviour

@@ -149,10 +149,8 @@ namespace Shadow.RayRisk.Template.Modules.BaseStates
             }
             stopwatch += Time.fixedDeltaTime;
 
-            if (stopwatch >= duration * attackStartPercentTime && stopwatch <= duration * attackEndPercentTime)
-                FireAttack();
-            // A swing too short for a tick inside its window still strikes once.
-            else if (!hasFired && stopwatch > duration * attackEndPercentTime)
+            // The window fires each tick; a swing too short for a tick inside it still strikes once.
+            if (stopwatch >= duration * attackStartPercentTime && (stopwatch <= duration * attackEndPercentTime || !hasFired))
                 FireAttack();
 
             if (!isAuthority) return;
