@@ -79,7 +79,7 @@ namespace Tests
                 Assert.Contains(content == null ? "Body.mesh" : "Bad mesh header in Body", error.Message);
                 var source = (SkinnedMeshRenderer)Renderer(henry.transform, "HenryMesh");
                 Assert.True(!source.forceRenderingOff && source.sharedMesh && Part(henry.transform, "SwordModel").GetComponent<MeshFilter>().sharedMesh);
-                Assert.Empty(henry.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("RayRisk")));
+                Assert.DoesNotContain(henry.GetComponentsInChildren<Transform>(true), t => t.name.StartsWith("RayRisk"));
                 Assert.Null(henry.GetComponent<ReyHenryModel>());
             }
             finally
