@@ -181,6 +181,7 @@ namespace Example
             && d.GetInvocationList().Any(h => h.Method.DeclaringType == typeof(ForceGrowth));
 
         static string V(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", v.x, v.y, v.z);
+        static string Q(Quaternion q) => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##}, {3:0.##})", q.x, q.y, q.z, q.w);
 
         static string Buffs(CharacterBody body) => string.Join(", ", Enumerable.Range(0, BuffCatalog.buffCount)
             .Where(i => body.GetBuffCount((BuffIndex)i) > 0).Select(i => BuffCatalog.GetBuffDef((BuffIndex)i).name + " x" + body.GetBuffCount((BuffIndex)i)));
@@ -301,7 +302,7 @@ namespace Example
             {
                 var w = parts.First(t => t.name == weapon);
                 var h = parts.First(t => t.name == hand);
-                text.AppendLine(weapon + " in " + hand + " at " + V(h.InverseTransformPoint(w.position)));
+                text.AppendLine(weapon + " in " + hand + " at " + V(h.InverseTransformPoint(w.position)) + " turned " + Q(Quaternion.Inverse(h.rotation) * w.rotation));
             }
             return text.ToString().TrimEnd();
         }

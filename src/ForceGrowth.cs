@@ -40,8 +40,9 @@ namespace Shadow.RayRisk
         static double Cost(int level)
         {
             // Triangular total: each level costs one more step than the last. With 100 per level,
-            // level 3 needs 100 * 3 * 4 / 2 = 600 damage.
-            return Plugin.DamagePerForceLevel.Value * level * (level + 1) / 2d;
+            // level 3 needs 100 * 3 * 4 / 2 = 600 damage. Below 1 per level counts as 1, as in
+            // LevelFor.
+            return Math.Max(1, Plugin.DamagePerForceLevel.Value) * level * (level + 1) / 2d;
         }
         static int LevelFor(double damage)
         {

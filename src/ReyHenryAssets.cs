@@ -52,8 +52,8 @@ namespace Shadow.RayRisk
         {
             // The file is read once per process.
             if (fit != null) return;
-            fit = new Dictionary<string, Vector3>();
-            henry = new Dictionary<string, Vector3>();
+            var fitRead = new Dictionary<string, Vector3>();
+            var henryRead = new Dictionary<string, Vector3>();
             foreach (string raw in File.ReadAllLines(Path.Combine(AssetDir, "RigFit.txt")))
             {
                 string line = raw.Trim();
@@ -68,8 +68,11 @@ namespace Shadow.RayRisk
                     float.Parse(token[2], CultureInfo.InvariantCulture),
                     float.Parse(token[3], CultureInfo.InvariantCulture),
                     float.Parse(token[4], CultureInfo.InvariantCulture));
-                (token[0] == "fit" ? fit : henry)[token[1]] = v;
+                (token[0] == "fit" ? fitRead : henryRead)[token[1]] = v;
             }
+            // Set only once the whole file is read, so a failed read is tried again.
+            fit = fitRead;
+            henry = henryRead;
         }
 
         /// <summary>One mesh file: baked pose, weights and UVs, fixed bone list.</summary>
@@ -311,6 +314,7 @@ namespace Shadow.RayRisk
         {
             if (!hand || !weapon) return;
             weapon.position = hand.TransformPoint(position);
+            weapon.rotation = hand.rotation * rotation;
         }
 
         internal bool Dark

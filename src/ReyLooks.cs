@@ -54,8 +54,8 @@ namespace Shadow.RayRisk
             for (int y = 0; y < h; y++)
             {
                 // Rescaling to a 0..1024 grid keeps the region thresholds below valid for any
-                // texture size; with h = 2048, row 0 maps to v = 1023.5.
-                float v = (h - 1 - y) * 1024f / h;     // flipped texture row -> baked UV (v measured from the bottom)
+                // texture size; row 0 is the bottom row, so with h = 2048, row 1 maps to v = 0.5.
+                float v = y * 1024f / h;     // texture row -> baked UV (v measured from the bottom)
                 for (int x = 0; x < w; x++)
                 {
                     // Same rescale across: with w = 2048, x = 1000 gives u = 500.

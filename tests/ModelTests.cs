@@ -32,6 +32,12 @@ namespace Tests
             var henry = FreshHenry().transform;
             foreach (var model in new[] { Spawn(host).modelLocator.modelTransform, host.Display(0) })
             {
+                // A clip that turns the hands: the weapons keep Henry's grip.
+                var animator = model.GetComponentInChildren<Animator>();
+                Engine.Advance(Time.fixedDeltaTime);
+                for (int i = 0; i < animator.bones.Length; i++)
+                    if (animator.bones[i].name.StartsWith("hand.")) animator.idle[i] = Quaternion.AngleAxis(40f, Vector3.right) * animator.idle[i];
+                Engine.Advance(Time.fixedDeltaTime);
                 var source = (SkinnedMeshRenderer)Renderer(model, "HenryMesh");
                 Assert.True(source.forceRenderingOff && !source.sharedMesh);
                 Assert.True(Renderer(model, "SwordModel").forceRenderingOff && !Part(model, "SwordModel").GetComponent<MeshFilter>().sharedMesh);
@@ -49,6 +55,8 @@ namespace Tests
                     Vector3 grip = Part(henry, hand).InverseTransformPoint(Part(henry, weapon).position);
                     Assert.NotEqual(Part(henry, hand).localPosition, Part(model, hand).localPosition);
                     Assert.True(Vector3.Distance(grip, Part(model, hand).InverseTransformPoint(Part(model, weapon).position)) < 1e-4f);
+                    Quaternion turn = Quaternion.Inverse(Part(henry, hand).rotation) * Part(henry, weapon).rotation;
+                    Assert.True(Quaternion.Angle(turn, Quaternion.Inverse(Part(model, hand).rotation) * Part(model, weapon).rotation) < 0.1f);
                 }
                 var locator = model.GetComponent<ChildLocator>();
                 Assert.Same(Part(model, "hand.l"), locator.FindChild("ReyHandL"));
@@ -125,6 +133,14 @@ namespace Tests
             var darkTexture = (Texture2D)Renderer(model, "RayRiskBody").sharedMaterial.mainTexture;
             Func<Texture2D, int> brightness = t => t.pixels.Sum(c => c.r + c.g + c.b);
             Assert.True(darkTexture.width == plain.width && brightness(darkTexture) < brightness(plain));
+            // Row 0 is the bottom, v = 0: the chest patch and the marker region keep their colours.
+            for (int y = 0; y < plain.height; y++)
+                for (int x = 0; x < plain.width; x++)
+                {
+                    float u = x * 1024f / plain.width, v = y * 1024f / plain.height;
+                    if ((u > 400 && u < 530 && v > 635 && v < 770) || (u > 485 && v > 640))
+                        Assert.Equal(plain.pixels[y * plain.width + x], darkTexture.pixels[y * plain.width + x]);
+                }
 
             Assert.Equal(ReyLooks.RedGlow, model.GetComponentsInChildren<Light>(true).Single(l => l.name == "RayRiskSaberGlow").color);
             host.Press("primary");

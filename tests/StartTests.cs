@@ -132,19 +132,20 @@ namespace Tests
             Assert.Empty(Engine.Errors);
         }
 
-        // With 100 a level, level n costs 100 * n(n+1)/2 in total.
+        // With 100 a level, level n costs 100 * n(n+1)/2 in total; below 1 a level counts as 1.
         [Theory]
-        [InlineData(99f, 0, 99)]
-        [InlineData(100f, 1, 0)]
-        [InlineData(650f, 3, 12)]
-        [InlineData(5500f, 10, 0)]
-        public void ForceLevelAndPercentFollowTheTriangularCost(float damage, int level, int percent)
+        [InlineData(100f, 99f, 0, 99)]
+        [InlineData(100f, 100f, 1, 0)]
+        [InlineData(100f, 650f, 3, 12)]
+        [InlineData(100f, 5500f, 10, 0)]
+        [InlineData(0f, 20f, 5, 83)]
+        public void ForceLevelAndPercentFollowTheTriangularCost(float perLevel, float damage, int level, int percent)
         {
             var host = World.Fresh();
             float cost = Plugin.DamagePerForceLevel.Value;
             try
             {
-                Plugin.DamagePerForceLevel.Value = 100f;
+                Plugin.DamagePerForceLevel.Value = perLevel;
                 var enemy = host.SpawnEnemy("Lemurian", new Vector3(5, 0, 0));
                 var rey = host.SpawnRey(Loadout("primary", "0"), Vector3.zero);
                 host.TargetHud(rey);
