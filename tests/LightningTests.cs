@@ -16,6 +16,9 @@ namespace Tests
         static CharacterBody Rey(Host host, string slot, string skill, Vector3 aim)
         {
             var rey = host.SpawnRey(new Dictionary<string, string> { [slot] = skill }, Vector3.zero);
+            // No crits, so each hit deals its stated damage whatever the tests before drew.
+            rey.baseCrit = 0f;
+            rey.RecalculateStats();
             host.Aim(aim);
             return rey;
         }
