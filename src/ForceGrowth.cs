@@ -46,10 +46,10 @@ namespace Shadow.RayRisk
         }
         static int LevelFor(double damage)
         {
-            double aPerLevel = Math.Max(1, Plugin.DamagePerForceLevel.Value);
+            double perLevel = Math.Max(1, Plugin.DamagePerForceLevel.Value);
             // Inverts the triangular cost. With 100 per level and 650 damage: sqrt(1 + 52) = 7.28,
             // and (7.28 - 1) / 2 = 3.14, which floors to 3.
-            int estimate = (int)Math.Floor((Math.Sqrt(1 + 8 * damage / aPerLevel) - 1) / 2);
+            int estimate = (int)Math.Floor((Math.Sqrt(1 + 8 * damage / perLevel) - 1) / 2);
             // The two loops correct floating-point drift. Afterwards the result is the highest
             // level whose cost does not exceed the damage.
             while (estimate > 0 && Cost(estimate) > damage)
@@ -165,15 +165,15 @@ namespace Shadow.RayRisk
             if (!target)
                 return;
             int level = Rank(target);
-            long next;
+            long percent;
             // The "% to next" part appears only when Progress succeeds, which is only on the
             // server.
-            bool maxed = Progress(target, out next);
-            if (level == displayedRank && next == displayedPercent)
+            bool hasProgress = Progress(target, out percent);
+            if (level == displayedRank && percent == displayedPercent)
                 return;
             displayedRank = level;
-            displayedPercent = next;
-            label.text = $"<b><color=#FFCB46>Force Growth</color></b>  Force Lv. {level}{(maxed ? $"  <color=#BBBBBB>({next}% to next)</color>" : "")}\nDamage +{level * 50L}%   Armor +{level * ArmorPerLevel}   Regen +{level * RegenPerLevel:0.#} HP/s";
+            displayedPercent = percent;
+            label.text = $"<b><color=#FFCB46>Force Growth</color></b>  Force Lv. {level}{(hasProgress ? $"  <color=#BBBBBB>({percent}% to next)</color>" : "")}\nDamage +{level * 50L}%   Armor +{level * ArmorPerLevel}   Regen +{level * RegenPerLevel:0.#} HP/s";
         }
     }
     internal sealed class ForceDamageRecord : MonoBehaviour

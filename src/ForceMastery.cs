@@ -9,8 +9,7 @@ namespace Shadow.RayRisk
 {
     public sealed class ForceMastery : MonoBehaviour
     {
-        float h;
-        internal float Value { get => h; private set => h = value; }
+        internal float Value { get; private set; }
 
         internal void Add(CharacterBody body, float amount)
         {

@@ -242,12 +242,12 @@ namespace Shadow.RayRisk
             projectile.teamFilter.teamIndex = body.teamComponent ? body.teamComponent.teamIndex : TeamIndex.Player;
             projectile.owner = body.gameObject;
             projectile.transform.rotation = Util.QuaternionSafeLookRotation(direction);
-            var body2 = projectile.GetComponent<Rigidbody>();
-            if (body2)
+            var rigidbody = projectile.GetComponent<Rigidbody>();
+            if (rigidbody)
             {
                 // The 20 floor sends slow or stopped projectiles away at a usable speed.
-                float speed = Mathf.Max(body2.velocity.magnitude, 20f);
-                body2.velocity = direction * speed;
+                float speed = Mathf.Max(rigidbody.velocity.magnitude, 20f);
+                rigidbody.velocity = direction * speed;
             }
             var simple = projectile.GetComponent<RoR2.Projectile.ProjectileSimple>();
             if (simple) simple.desiredForwardSpeed = Mathf.Max(simple.desiredForwardSpeed, 20f);

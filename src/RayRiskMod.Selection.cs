@@ -260,27 +260,27 @@ namespace Shadow.RayRisk
             // shown.
             GunSkill = shot;
 
-            var lightning = Force("ForceLightningSecondary", "RAYRISK_FORCELIGHTNING2", "RAYRISK_FORCELIGHTNING2_DESC", typeof(ForceLightningSecondary), "Weapon2", 4f, "Force Lightning", "Hold to pour lightning from both hands into enemies near the crosshair for up to 4 seconds. Every enemy near the crosshair is struck by its own bolt.");
-            lightning.icon = lightning.icon ?? BundleIcon("texSpecialIcon") ?? fallback;
-            var storm = Force("ForceLightning", "RAYRISK_FORCELIGHTNING", "RAYRISK_FORCELIGHTNING_DESC", typeof(ForceLightning), ChannelMachine, 6f, "Force Lightning", "Hold to pour lightning from both hands into enemies near the crosshair for up to 8 seconds. Every enemy near the crosshair is struck by its own bolt.");
-            storm.icon = storm.icon ?? BundleIcon("texSpecialIcon") ?? fallback;
-            var skyStorm = Force("LightningStrike", "RAYRISK_LIGHTNINGSTRIKE", "RAYRISK_LIGHTNINGSTRIKE_DESC", typeof(LightningStrike), ChannelMachine, 8f, "Lightning Strike", "Call five bolts down from the sky onto the crosshair spot. Each one blasts everything around it.");
-            skyStorm.icon = skyStorm.icon ?? ReyHenryAssets.LoadIcon("RayRiskForceStorm") ?? fallback;
+            var secondaryLightning = Force("ForceLightningSecondary", "RAYRISK_FORCELIGHTNING2", "RAYRISK_FORCELIGHTNING2_DESC", typeof(ForceLightningSecondary), "Weapon2", 4f, "Force Lightning", "Hold to pour lightning from both hands into enemies near the crosshair for up to 4 seconds. Every enemy near the crosshair is struck by its own bolt.");
+            secondaryLightning.icon = secondaryLightning.icon ?? BundleIcon("texSpecialIcon") ?? fallback;
+            var forceLightning = Force("ForceLightning", "RAYRISK_FORCELIGHTNING", "RAYRISK_FORCELIGHTNING_DESC", typeof(ForceLightning), ChannelMachine, 6f, "Force Lightning", "Hold to pour lightning from both hands into enemies near the crosshair for up to 8 seconds. Every enemy near the crosshair is struck by its own bolt.");
+            forceLightning.icon = forceLightning.icon ?? BundleIcon("texSpecialIcon") ?? fallback;
+            var strike = Force("LightningStrike", "RAYRISK_LIGHTNINGSTRIKE", "RAYRISK_LIGHTNINGSTRIKE_DESC", typeof(LightningStrike), ChannelMachine, 8f, "Lightning Strike", "Call five bolts down from the sky onto the crosshair spot. Each one blasts everything around it.");
+            strike.icon = strike.icon ?? ReyHenryAssets.LoadIcon("RayRiskForceStorm") ?? fallback;
             var push = Force("ForcePushPrimary", "RAYRISK_PUSH_PRIMARY", "RAYRISK_PUSH_PRIMARY_DESC", typeof(ForcePush), "Weapon", 0f, "Force Push", "Blast enemies outward in all directions. Nearby enemies receive stronger knockback.");
             push.icon = push.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill1") ?? fallback;
             var pull = Force("ForcePullSecondary", "RAYRISK_PULL_SECONDARY", "RAYRISK_PULL_SECONDARY_DESC", typeof(ForcePull), "Weapon", 0f, "Force Pull", "Damage visible enemies within 6 degrees of the crosshair and pull them toward you. Bosses resist the pull.");
             pull.icon = pull.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill0") ?? fallback;
             Skills.AddPrimarySkills(bodyPrefab, punch, Force(0, typeof(ForcePull), "Weapon", 0f, "Force Pull", "Damage visible enemies within 6 degrees of the crosshair and pull them toward you. Bosses resist the pull."), push, saber);
-            var barrier = Force(1, typeof(ForcePush), "Weapon", 0f, "Force Push", "Blast enemies outward in all directions. Nearby enemies receive stronger knockback.");
-            Skills.AddSecondarySkills(bodyPrefab, barrier, pull, shot, lightning);
+            var secondaryPush = Force(1, typeof(ForcePush), "Weapon", 0f, "Force Push", "Blast enemies outward in all directions. Nearby enemies receive stronger knockback.");
+            Skills.AddSecondarySkills(bodyPrefab, secondaryPush, pull, shot, secondaryLightning);
             var dash = Force(2, typeof(ForceDash), "Body", 0f, "Force Dash", "Burst a short way in the direction you aim, or hold to keep dashing where you aim for up to 3 seconds. No cooldown. While dashing Rey is a blur: she takes no damage, throws nearby enemies away, and turns enemy projectiles back on their owners.");
             Skills.AddUtilitySkills(bodyPrefab, dash);
             var meditate = Force(3, typeof(ForceMeditation), ChannelMachine, 3f, "Force Meditation", "Float in meditation, lift nearby enemies into the air, and damage them while they hover.");
-            var stasis = Force("ForceStorm", typeof(ForceStorm), ChannelMachine, 20f, "Force Storm", "Lift and damage enemies across a wide area for five seconds.");
+            var forceStorm = Force("ForceStorm", typeof(ForceStorm), ChannelMachine, 20f, "Force Storm", "Lift and damage enemies across a wide area for five seconds.");
             var choke = Force("ForceChoke", typeof(ForceChoke), ChannelMachine, 3f, "Force Choke", "Suspend enemies within double your base Force range and deal rapid chip damage for 2.4 seconds.");
-            Skills.AddSpecialSkills(bodyPrefab, meditate, stasis, choke, storm, skyStorm);
+            Skills.AddSpecialSkills(bodyPrefab, meditate, forceStorm, choke, forceLightning, strike);
 
-            ReyExtraSlots.Add(bodyPrefab, new[] { storm, skyStorm, choke, stasis, meditate, barrier, pull, shot, lightning, dash }, new[] { storm, skyStorm, choke, stasis });
+            ReyExtraSlots.Add(bodyPrefab, new[] { forceLightning, strike, choke, forceStorm, meditate, secondaryPush, pull, shot, secondaryLightning, dash }, new[] { forceLightning, strike, choke, forceStorm });
         }
 
         /// <summary>

@@ -246,9 +246,9 @@ namespace Shadow.RayRisk
                 out Light glow, out Transform bladeBase, out Transform bladeTip));
 
             if (model) model.baseRendererInfos = infos.ToArray();
-            var motion = root.AddComponent<ReyHenryModel>();
-            motion.Setup(source, boneSlots, bind, fit.Keys);
-            motion.SetSaber(glow, bladeBase, bladeTip);
+            var reyModel = root.AddComponent<ReyHenryModel>();
+            reyModel.Setup(source, boneSlots, bind, fit.Keys);
+            reyModel.SetSaber(glow, bladeBase, bladeTip);
             AddHandMarkers(root, source, boneSlots);
             Log.Info("Attached Rey's model to " + root.name);
         }
@@ -349,8 +349,8 @@ namespace Shadow.RayRisk
             // Move Henry's weapons into Rey's hands by editing their local positions alongside the fitted bones.
             var fitBones = new List<Transform>();
             var fitTargets = new List<Vector3>();
-            var fromArms = new HashSet<string>(fitted);
-            var kin = new List<KeyValuePair<Transform, Vector3>>();
+            var fittedNames = new HashSet<string>(fitted);
+            var siblings = new List<KeyValuePair<Transform, Vector3>>();
             foreach (string name in fitted)
             {
                 Transform bone = source.bones[slots[name]];
@@ -361,20 +361,20 @@ namespace Shadow.RayRisk
                     continue;
                 }
                 Matrix4x4 parentSpace = parentBind.inverse;
-                Matrix4x4 doneBind = bind[name];
+                Matrix4x4 fittedBind = bind[name];
                 // Moves the fitted joint position into the parent's bind space, which gives the
                 // local position the bone must hold. For example, a parent bound at (0,1,0) and a
                 // fitted child at (0,1.2,0.1) with no rotation give (0,0.2,0.1).
-                Vector3 target = parentSpace.MultiplyPoint3x4(doneBind.GetColumn(3));
+                Vector3 target = parentSpace.MultiplyPoint3x4(fittedBind.GetColumn(3));
                 if (name.StartsWith("hand.", StringComparison.Ordinal))
                 {
                     // Siblings under the same parent that are not fitted themselves, such as
                     // weapons attached beside the hand, get the same offset as the hand so they
                     // stay in its grip.
                     Vector3 relocation = target - bone.localPosition;
-                    foreach (Transform kinematic in parent)
-                        if (kinematic != bone && !fromArms.Contains(kinematic.name))
-                            kin.Add(new KeyValuePair<Transform, Vector3>(kinematic, kinematic.localPosition + relocation));
+                    foreach (Transform sibling in parent)
+                        if (sibling != bone && !fittedNames.Contains(sibling.name))
+                            siblings.Add(new KeyValuePair<Transform, Vector3>(sibling, sibling.localPosition + relocation));
                 }
                 fitBones.Add(bone);
                 fitTargets.Add(target);
@@ -388,20 +388,20 @@ namespace Shadow.RayRisk
                     joint.connectedAnchor = target;
                 }
             }
-            foreach (var remote in kin)
+            foreach (var moved in siblings)
             {
-                remote.Key.localPosition = remote.Value;
-                Log.Info("Moved " + remote.Key.name + " into Rey's hand.");
-                if (remote.Key.name.IndexOf("sword", StringComparison.OrdinalIgnoreCase) >= 0)
+                moved.Key.localPosition = moved.Value;
+                Log.Info("Moved " + moved.Key.name + " into Rey's hand.");
+                if (moved.Key.name.IndexOf("sword", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    sword = remote.Key;
+                    sword = moved.Key;
                     swordScale = sword.localScale;
                     swordHand = source.bones[slots["hand.r"]];
                     Grip(swordHand, sword, out swordGripPosition, out swordGripRotation);
                 }
-                else if (remote.Key.name.IndexOf("gun", StringComparison.OrdinalIgnoreCase) >= 0)
+                else if (moved.Key.name.IndexOf("gun", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    gun = remote.Key;
+                    gun = moved.Key;
                     gunScale = gun.localScale;
                     gunHand = source.bones[slots["hand.l"]];
                     Grip(gunHand, gun, out gunGripPosition, out gunGripRotation);
@@ -468,8 +468,8 @@ namespace Shadow.RayRisk
                 {
                     // This is the facing taken from the hip line. A left thigh at x = -0.1 and a
                     // right thigh at x = 0.1 give between = (0.2,0,0) and a facing of +z.
-                    Quaternion keep = Quaternion.LookRotation(Vector3.Cross(between.normalized, Vector3.up), Vector3.up);
-                    poses.Apply(keep, poseBones, restRotations, Time.time, Time.deltaTime);
+                    Quaternion facing = Quaternion.LookRotation(Vector3.Cross(between.normalized, Vector3.up), Vector3.up);
+                    poses.Apply(facing, poseBones, restRotations, Time.time, Time.deltaTime);
                 }
             }
             // This runs after the poses so the weapons follow the posed hand rather than the

@@ -61,11 +61,11 @@ namespace Shadow.RayRisk
                     // Same rescale across: with w = 2048, x = 1000 gives u = 500.
                     float u = x * 1024f / w;
                     // the patch on the chest that keeps its colours
-                    bool verdant = u > 400 && u < 530 && v > 635 && v < 770;
+                    bool chestPatch = u > 400 && u < 530 && v > 635 && v < 770;
                     // ... and the marker region, left out of both passes
                     bool marker = u > 485 && v > 640;
                     // The chest patch is skipped before any colour test, so nothing in it changes.
-                    if (verdant) continue;
+                    if (chestPatch) continue;
                     int i = y * w + x;
                     Color32 c = pixels[i];
                     Color.RGBToHSV(c, out float hue, out float sat, out float val);

@@ -151,36 +151,36 @@ namespace Shadow.RayRisk
             // Casts use a 0..1 share of their duration. They ramp in over the first 16% and fade
             // over 62–100%. A 0.34 s Push is at 0.5 after 0.17 s and at half weight again at phase
             // 0.81, about 0.275 s.
-            float phase2 = (time - cast.start) / cast.duration;
+            float castPhase = (time - cast.start) / cast.duration;
             if (cast.pose == ForcePose.Dash)
             {
                 // A dash holds its windup at mid-phase, and ends once it has been held for two seconds.
-                phase2 = time - cast.start > 2f ? 1f : Mathf.Min(phase2, 0.5f);
+                castPhase = time - cast.start > 2f ? 1f : Mathf.Min(castPhase, 0.5f);
             }
             // A dash held past two seconds gets phase 1 and stops here, so its only fade is the
             // one after release.
-            if (phase2 >= 1f || time >= cast.release + CastRelease)
+            if (castPhase >= 1f || time >= cast.release + CastRelease)
             {
                 cast.active = false;
                 return;
             }
 
             // Unlike a channel, a cast gets a proper rise and fall.
-            float weight2 = Ramp(0f, 0.16f, phase2) * (1f - Ramp(0.62f, 1f, phase2));
+            float castWeight = Ramp(0f, 0.16f, castPhase) * (1f - Ramp(0.62f, 1f, castPhase));
             // Before release, time - release is negative infinity, so this factor stays 1.
-            weight2 *= 1f - Ramp(0f, CastRelease, time - cast.release);
+            castWeight *= 1f - Ramp(0f, CastRelease, time - cast.release);
 
             // A dash ramps in over a fixed time rather than a share of its charge, and fades on release.
             if (cast.pose == ForcePose.Dash)
             {
                 // This replaces the weight above, so a dash reaches full weight 0.1 s after it
                 // starts, whatever its duration.
-                weight2 = Ramp(0f, 0.1f, time - cast.start) * (1f - Ramp(0f, CastRelease, time - cast.release));
+                castWeight = Ramp(0f, 0.1f, time - cast.start) * (1f - Ramp(0f, CastRelease, time - cast.release));
             }
 
-            if (weight2 > 0f)
+            if (castWeight > 0f)
             {
-                ApplyPose(cast, body, bones, phase2, weight2);
+                ApplyPose(cast, body, bones, castPhase, castWeight);
             }
         }
 
