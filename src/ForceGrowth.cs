@@ -16,10 +16,6 @@ namespace Shadow.RayRisk
     {
         internal const float ArmorPerLevel = 25f;
         internal const float RegenPerLevel = 15f;
-        /// <summary>
-        /// Keep in step with the "Damage +" figure in the panel text, which multiplies by 50
-        /// directly.
-        /// </summary>
         const int DamagePercentPerLevel = 50;
         const int HiddenAbilityPercentPerLevel = 100;
         internal static BuffDef LevelBuff;
@@ -73,7 +69,7 @@ namespace Shadow.RayRisk
                 args.damageMultAdd += rank * DamagePercentPerLevel / 100f;
             };
         }
-        static bool IsRey(CharacterBody body) { return body && body.baseNameToken == "RAYRISK_REY_NAME"; }
+        static bool IsRey(CharacterBody body) { return body && body.baseNameToken == Plugin.ReyNameToken; }
         static void OnServerDamageDealt(DamageReport report)
         {
             // Only the server counts damage. Self-hits, non-positive damage and same-team hits add
@@ -173,7 +169,7 @@ namespace Shadow.RayRisk
                 return;
             displayedRank = level;
             displayedPercent = percent;
-            label.text = $"<b><color=#FFCB46>Force Growth</color></b>  Force Lv. {level}{(hasProgress ? $"  <color=#BBBBBB>({percent}% to next)</color>" : "")}\nDamage +{level * 50L}%   Armor +{level * ArmorPerLevel}   Regen +{level * RegenPerLevel:0.#} HP/s";
+            label.text = $"<b><color=#FFCB46>Force Growth</color></b>  Force Lv. {level}{(hasProgress ? $"  <color=#BBBBBB>({percent}% to next)</color>" : "")}\nDamage +{level * DamagePercentPerLevel}%   Armor +{level * ArmorPerLevel}   Regen +{level * RegenPerLevel:0.#} HP/s";
         }
     }
     internal sealed class ForceDamageRecord : MonoBehaviour

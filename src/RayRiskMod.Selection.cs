@@ -124,7 +124,7 @@ namespace Shadow.RayRisk
         public override BodyInfo bodyInfo => new BodyInfo
         {
             bodyName = bodyName,
-            bodyNameToken = "RAYRISK_REY_NAME",
+            bodyNameToken = Plugin.ReyNameToken,
             subtitleNameToken = "RAYRISK_REY_SUBTITLE",
             characterPortrait = ReyHenryAssets.LoadTexture("portrait"),
             bodyColor = new Color(1f, 0.78f, 0.08f),
@@ -189,7 +189,7 @@ namespace Shadow.RayRisk
 
         private static void AddTokens()
         {
-            LanguageAPI.Add("RAYRISK_REY_NAME", "Rey Skywalker");
+            LanguageAPI.Add(Plugin.ReyNameToken, "Rey Skywalker");
             LanguageAPI.Add("RAYRISK_REY_SUBTITLE", "The Force Adept");
             LanguageAPI.Add("RAYRISK_REY_DESCRIPTION", "Rey uses the Force to pull enemies close, push them away, or suspend them in midair. Force hits stun susceptible enemies.");
             LanguageAPI.Add("RAYRISK_REY_OUTRO_FLAVOR", "The Force carried her beyond the storm.");

@@ -258,7 +258,7 @@ namespace Shadow.RayRisk
             float u = shape.unitsPerMeter;      // mount-local units per meter
             // A sword length of 0.9 gives a blade of 0.77. Lengths of 0.5 and 2 clamp to 0.75 and
             // 1.05.
-            float blade = Mathf.Clamp(shape.length - (0.13f * 1), 0.75f, 1.05f);   // the emitter's 0.13 short of the old sword tip
+            float blade = Mathf.Clamp(shape.length - 0.13f, 0.75f, 1.05f);   // the emitter's 0.13 short of the old sword tip
             Quaternion rotation = Quaternion.FromToRotation(Vector3.up, shape.axis);   // prefab space is +y
 
             // Each call makes its own hilt and blade materials. Only the red blade is cached.

@@ -341,38 +341,38 @@ namespace Shadow.RayRisk
         // The chest carries the lean. Rotating it takes the neck and the arm chains with it.
         private static void TiltChest(Transform[] bones, Quaternion frame, float angle, float weight)
         {
-            // Index 8 is HumanBodyBones.Chest. A rig without one skips the lean.
-            if (bones[8] == null)
+            // The Spine slot holds the chest (HumanBodyBones.Chest). A rig without one skips the lean.
+            if (bones[(int)ReyPose.Spine] == null)
             {
                 return;
             }
 
             // The axis follows the aim frame's right, and a positive angle pitches the chest
             // forward.
-            bones[8].rotation = Quaternion.AngleAxis(angle * weight, frame * Vector3.right) * bones[8].rotation;
+            bones[(int)ReyPose.Spine].rotation = Quaternion.AngleAxis(angle * weight, frame * Vector3.right) * bones[(int)ReyPose.Spine].rotation;
         }
 
         private static void TwistChest(Transform[] bones, Quaternion frame, float angle, float weight)
         {
-            if (bones[8] == null)
+            if (bones[(int)ReyPose.Spine] == null)
             {
                 return;
             }
 
             // Turns about world up, where a positive angle turns right. A right punch's -18°
             // therefore brings the right shoulder forward.
-            bones[8].rotation = Quaternion.AngleAxis(angle * weight, Vector3.up) * bones[8].rotation;
+            bones[(int)ReyPose.Spine].rotation = Quaternion.AngleAxis(angle * weight, Vector3.up) * bones[(int)ReyPose.Spine].rotation;
         }
 
         // Bone indices follow HumanBodyBones order. Upper arm -> forearm -> hand; each bone turns toward
         // the next joint, and the hand eases back toward its rest rotation.
         private static void Arm(Transform[] bones, bool right, Quaternion frame, Vector3 upper, Vector3 lower, float weight)
         {
-            // 13/14 are the upper arms, 15/16 the lower arms and 17/18 the hands, so bones needs
-            // at least 19 entries. Null entries are skipped by AimBone and Settle.
-            Transform shoulder = bones[right ? 14 : 13];
-            Transform elbow = bones[right ? 16 : 15];
-            Transform hand = bones[right ? 18 : 17];
+            // bones needs at least ReyPose.Count entries. Null entries are skipped by AimBone and
+            // Settle.
+            Transform shoulder = bones[(int)(right ? ReyPose.ArmRight : ReyPose.ArmLeft)];
+            Transform elbow = bones[(int)(right ? ReyPose.ForearmRight : ReyPose.ForearmLeft)];
+            Transform hand = bones[(int)(right ? ReyPose.HandRight : ReyPose.HandLeft)];
 
             // The upper bone is aimed first because turning it moves the elbow and hand. The lower
             // bone's current direction is measured afterwards.
@@ -406,10 +406,9 @@ namespace Shadow.RayRisk
         // Upper leg -> lower leg -> foot.
         private static void Leg(Transform[] bones, bool right, Quaternion frame, Vector3 upper, Vector3 lower, float weight)
         {
-            // 1/2 are the upper legs, 3/4 the lower legs and 5/6 the feet.
-            Transform hip = bones[right ? 2 : 1];
-            Transform knee = bones[right ? 4 : 3];
-            Transform foot = bones[right ? 6 : 5];
+            Transform hip = bones[(int)(right ? ReyPose.ThighRight : ReyPose.ThighLeft)];
+            Transform knee = bones[(int)(right ? ReyPose.ShinRight : ReyPose.ShinLeft)];
+            Transform foot = bones[(int)(right ? ReyPose.FootRight : ReyPose.FootLeft)];
 
             AimBone(hip, knee, frame * upper, weight);
             AimBone(knee, foot, frame * lower, weight);

@@ -120,9 +120,7 @@ namespace Shadow.RayRisk
                                 if (suffix == "FinisherProjectile" && reference.name == "SoulSearchExplosionVFX")
                                 {
                                     vfxCopy = PrefabAPI.InstantiateClone(reference, "RayRiskWhiteSoulSearchExplosionVFX", false);
-                                    // This 0.7 matches FinisherExplosionScale.Multiplier, so the
-                                    // two change together.
-                                    vfxCopy.transform.localScale *= 0.7f;
+                                    vfxCopy.transform.localScale *= FinisherExplosionScale.Multiplier;
                                     EffectComponent effectComponent = vfxCopy.GetComponent<EffectComponent>();
                                     if (effectComponent.applyScale && !effectComponent.noEffectData)
                                     {
@@ -360,7 +358,7 @@ namespace Shadow.RayRisk
     internal sealed class FinisherExplosionScale : MonoBehaviour
     {
         /// <summary>
-        /// Matches the 0.7 applied to the clone's root in ReyPunch.Load.
+        /// Also applied to the clone's root in ReyPunch.Load.
         /// </summary>
         internal const float Multiplier = 0.7f;
 

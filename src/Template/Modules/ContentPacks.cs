@@ -12,7 +12,7 @@ namespace Shadow.RayRisk.Template.Modules
 
 internal class ContentPacks : IContentPackProvider
 {
-    public string identifier => "shadow.ror2.rayrisk";
+    public string identifier => Plugin.MODUID;
 
     internal ContentPack contentPack = new ContentPack();
 
