@@ -268,7 +268,7 @@ namespace Shadow.RayRisk
             {
                 // Holding continues at DashHoldSpeed until release or until DashMaxHold seconds
                 // into the state.
-                if (!IsKeyDownAuthority() || base.fixedAge >= Plugin.DashMaxHold.Value)
+                if (!IsKeyDownAuthority() || fixedAge >= Plugin.DashMaxHold.Value)
                 { CarryMomentum(); return; }
                 direction = GetAimRay().direction;
                 Vector3 flatDirection = Vector3.ProjectOnPlane(direction, Vector3.up);
@@ -320,7 +320,7 @@ namespace Shadow.RayRisk
                 return;
             // Ends after 0.32s or as soon as the character leaves the ground. Until then input
             // steers the slide.
-            if (!characterMotor || !characterMotor.isGrounded || base.fixedAge >= Duration) { Finish(); return; }
+            if (!characterMotor || !characterMotor.isGrounded || fixedAge >= Duration) { Finish(); return; }
             characterMotor.moveDirection = inputBank ? inputBank.moveVector : Vector3.zero;
         }
     }
@@ -347,13 +347,13 @@ namespace Shadow.RayRisk
             {
                 // Pulses follow elapsed time, so a long frame catches up on every missed pulse.
                 // The 0.001 absorbs float error at exact boundaries.
-                int due = Mathf.Min(PulseCount, Mathf.FloorToInt((base.fixedAge + .001f) * PulseCount / Duration));
+                int due = Mathf.Min(PulseCount, Mathf.FloorToInt((fixedAge + .001f) * PulseCount / Duration));
                 while (pulsesApplied < due)
                 {
                     pulsesApplied++; Pulse(pulsesApplied % PulsesPerLift == 0);
                 }
             }
-            if (base.fixedAge + .001f >= Duration)
+            if (fixedAge + .001f >= Duration)
                 Finish();
         }
         void Pulse(bool lift)

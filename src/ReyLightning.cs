@@ -148,8 +148,7 @@ namespace Shadow.RayRisk
             var copy = new Gradient();
             // Only the color keys are recolored; the alpha keys are reused so the fade shape stays
             // the same. A new Gradient is built, leaving the original untouched.
-            copy.SetKeys(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(g.colorKeys,
-                delegate (GradientColorKey k) { return new GradientColorKey(Recolor(k.color, red), k.time); })), g.alphaKeys);
+            copy.SetKeys(g.colorKeys.Select(k => new GradientColorKey(Recolor(k.color, red), k.time)).ToArray(), g.alphaKeys);
             copy.mode = g.mode;
             return copy;
         }
@@ -220,8 +219,7 @@ namespace Shadow.RayRisk
             search.FilterOutGameObject(body.gameObject);
             // Dead foes and excluded bodies are filtered out before Take, so they never use up the
             // count. A count of 0 returns an empty list.
-            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Where(search.GetResults(),
-                delegate (HurtBox h) { return h && h.healthComponent && h.healthComponent.alive && (exclude == null || !exclude.Contains(h.healthComponent)); }), count));
+            return search.GetResults().Where(h => h && h.healthComponent && h.healthComponent.alive && (exclude == null || !exclude.Contains(h.healthComponent))).Take(count).ToList();
         }
 
         // A point on my model, found through the body's ModelLocator; the body's
