@@ -61,14 +61,14 @@ namespace Shadow.RayRisk
                 // Tokens are split on single spaces, so a line needs exactly one space between
                 // "kind name x y z". Any kind other than "fit" goes into the henry reference
                 // table.
-                string[] token = line.Split(' ');
+                string[] tokens = line.Split(' ');
                 // Parsing uses the invariant culture so a decimal point is read the same way on
                 // every locale.
                 var v = new Vector3(
-                    float.Parse(token[2], CultureInfo.InvariantCulture),
-                    float.Parse(token[3], CultureInfo.InvariantCulture),
-                    float.Parse(token[4], CultureInfo.InvariantCulture));
-                (token[0] == "fit" ? fitRead : henryRead)[token[1]] = v;
+                    float.Parse(tokens[2], CultureInfo.InvariantCulture),
+                    float.Parse(tokens[3], CultureInfo.InvariantCulture),
+                    float.Parse(tokens[4], CultureInfo.InvariantCulture));
+                (tokens[0] == "fit" ? fitRead : henryRead)[tokens[1]] = v;
             }
             // Set only once the whole file is read, so a failed read is tried again.
             fit = fitRead;
