@@ -33,16 +33,19 @@ namespace Shadow.RayRisk
             return body.GetBuffCount(LevelBuff);
         }
 
+        /// <summary>
+        /// The configured damage per level; below 1 counts as 1, for both Cost and LevelFor.
+        /// </summary>
+        static float PerLevel => Math.Max(1, Plugin.DamagePerForceLevel.Value);
         static double Cost(int level)
         {
             // Triangular total: each level costs one more step than the last. With 100 per level,
-            // level 3 needs 100 * 3 * 4 / 2 = 600 damage. Below 1 per level counts as 1, as in
-            // LevelFor.
-            return Math.Max(1, Plugin.DamagePerForceLevel.Value) * level * (level + 1) / 2d;
+            // level 3 needs 100 * 3 * 4 / 2 = 600 damage.
+            return PerLevel * level * (level + 1) / 2d;
         }
         static int LevelFor(double damage)
         {
-            double perLevel = Math.Max(1, Plugin.DamagePerForceLevel.Value);
+            double perLevel = PerLevel;
             // Inverts the triangular cost. With 100 per level and 650 damage: sqrt(1 + 52) = 7.28,
             // and (7.28 - 1) / 2 = 3.14, which floors to 3.
             int estimate = (int)Math.Floor((Math.Sqrt(1 + 8 * damage / perLevel) - 1) / 2);
